@@ -1,0 +1,3 @@
+namespace DaltaNex.Services;
+
+public sealed record CatalogFilter(string Id, string Name, bool IsAll, int DateType);
