@@ -109,10 +109,10 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
             // Profile links are tried before the plain tiktok.com test, since every profile link
             // would also pass that test and lose its creator's dramas.
             var (ids, source) = Profile().Match(line) is { Success: true } profile
-                ? (ProfileDramas(profile.Groups[1].Value), LinkSource.Profile)
-                : line.Contains("tiktok.com", StringComparison.OrdinalIgnoreCase) ? (["sdw"], LinkSource.Aweme)
-                : BareId().IsMatch(line) ? (["csm"], LinkSource.Card)
-                : ([], LinkSource.Aweme);
+                ? (ProfileDramas(profile.Groups[1].Value), LinkSource.CreatorProfile)
+                : line.Contains("tiktok.com", StringComparison.OrdinalIgnoreCase) ? (["sdw"], LinkSource.ShareLink)
+                : BareId().IsMatch(line) ? (["csm"], LinkSource.DramaId)
+                : ([], LinkSource.ShareLink);
             // An unknown profile handle also lands here with no ids, and counts as an opened page
             // or a link that isn't one, like any unmatched line.
             if (ids.Length == 0)
@@ -181,9 +181,9 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
         // The default arm covers the all shelf and the catalogue shelf, both in sample order.
         IEnumerable<SampleDrama> ordered = request.Shelf switch
         {
-            Shelf.New => SampleDramas.All.OrderByDescending(d => d.FirstEpisodeAt),
-            Shelf.Ranked => SampleDramas.All.OrderBy(d => d.Rank),
-            Shelf.NewRanked => SampleDramas.All
+            Shelf.Latest => SampleDramas.All.OrderByDescending(d => d.FirstEpisodeAt),
+            Shelf.Trending => SampleDramas.All.OrderBy(d => d.Rank),
+            Shelf.NewReleases => SampleDramas.All
                 .Where(d => Today - d.FirstEpisodeAt <= TimeSpan.FromDays(7))
                 .OrderBy(d => d.Rank),
             _ => SampleDramas.All,
@@ -191,7 +191,7 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
 
         // Each chip narrows the previous query, so chips combine with AND; choosing both release
         // chips leaves only the 7-day set.
-        if (request.Shelf == Shelf.Catalogue)
+        if (request.Shelf == Shelf.All)
             // Any chosen chip has to hold for a drama to make it — they're not options, they're criteria.
             foreach (var option in request.OptionIds)
                 ordered = option switch
@@ -215,7 +215,7 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
         var more = next < all.Length;
         return new([.. batch.Select(ToCard)], more ? next.ToString(CultureInfo.InvariantCulture) : null, more)
         {
-            UpdatedAt = request.Shelf is Shelf.Ranked or Shelf.NewRanked ? RankedAt : null,
+            UpdatedAt = request.Shelf is Shelf.Trending or Shelf.NewReleases ? RankedAt : null,
         };
     }
 

@@ -11,7 +11,7 @@ public sealed class FakeDownloadOptions : IDownloadOptions
     /// <summary>
     /// Normalized here so even the starting options pass the same rules as every update.
     /// </summary>
-    private DownloadOptions _current = new() { SaveFolder = SampleLibraryData.SaveFolder }.Normalized();
+    private DownloadOptions _current = new DownloadOptions { SaveFolder = SampleLibraryData.SaveFolder }.Normalized();
 
     public DownloadOptions Current => _current;
 

@@ -40,10 +40,10 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 			// Title and hue come from SampleDramas, so one entry stays recognisable across the app.
 			Item(id: "mib", DownloadState.Downloading, episodes: 62, done: 8, progress: 0.13, speed: 3.1, minutesLeft: 7),
 			Item(id: "alm", DownloadState.Downloading, episodes: 48, done: 34, progress: 0.71, speed: 2.7, minutesLeft: 2, quality: "720p"),
-			Item(id: "sid", DownloadState.Queued, episodes: 40),
-			Item(id: "dqt", DownloadState.Finishing, episodes: 62, done: 62, progress: 1),
-			Item(id: "hlh", DownloadState.Finished, episodes: 62, done: 62, progress: 1, bytes: 1_395_654_656),
-			Item(id: "csm", DownloadState.Failed, episodes: 70, problem: DownloadProblem.NetworkLost),
+			Item(id: "sid", DownloadState.Waiting, episodes: 40),
+			Item(id: "dqt", DownloadState.Merging, episodes: 62, done: 62, progress: 1),
+			Item(id: "hlh", DownloadState.Done, episodes: 62, done: 62, progress: 1, bytes: 1_395_654_656),
+			Item(id: "csm", DownloadState.Failed, episodes: 70, problem: DownloadProblem.Other),
 		];
 		// List index is the queue order; AddedAt agrees so explicit stamps sort the same as List order.
 		for (var i = 0; i < _items.Count; i++)
@@ -83,7 +83,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 			var duplicate = _items.FindIndex(item => item.DramaId == id);
 			// Only Finished or Failed rows may be replaced; any other state, including Paused and
 			// Finishing, counts as still running.
-			var running   = duplicate >= 0 && _items[duplicate].State is not (DownloadState.Finished or DownloadState.Failed);
+			var running   = duplicate >= 0 && _items[duplicate].State is not (DownloadState.Done or DownloadState.Failed);
 
 			if (running)
 			{
@@ -124,7 +124,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 				// Mirrors the real intake: the quality the preview fetched, or the default.
 				// Episodes come from the chooser selection, or the whole drama.
 				Quality  = request.Quality ?? "1080p",
-				State    = DownloadState.Queued,
+				State    = DownloadState.Waiting,
 				Episodes = request.Episodes?.Count ?? request.Drama.Episodes,
 				Folder   = Path.Combine(_saveFolder, request.Drama.Title),
 
@@ -154,7 +154,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 			// Videos share the DramaId column with dramas and profiles, so a video id that equals
 			// a drama id collides with that row.
 			var duplicate = _items.FindIndex(item => item.DramaId == video.Id);
-			var running = duplicate >= 0 && _items[duplicate].State is not (DownloadState.Finished or DownloadState.Failed);
+			var running = duplicate >= 0 && _items[duplicate].State is not (DownloadState.Done or DownloadState.Failed);
 			if (running)
 			{
 				skipped.Add(video.Id);
@@ -171,7 +171,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 				Title    = video.Title,
 				CoverUrl = video.CoverUrl,
 				Quality  = "1080p",
-				State    = DownloadState.Queued,
+				State    = DownloadState.Waiting,
 				Episodes = 1,
 				Folder   = Path.Combine(_saveFolder, "TikTok video"),
 				AddedAt  = ++_clock
@@ -191,7 +191,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 		// A running profile row is reported as skipped without consulting the plan, so no free
 		// count is spent on it.
 		if (existing >= 0
-			&& _items[existing].State is not (DownloadState.Finished or DownloadState.Failed))
+			&& _items[existing].State is not (DownloadState.Done or DownloadState.Failed))
 			return Task.FromResult(new QueueAddResult([], [profile.Id]));
 
 		FreeCount? free = null;
@@ -213,11 +213,11 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 		_items.Insert(0, new DownloadItem
 		{
 			DramaId  = profile.Id,
-			Kind     = DownloadKind.Creator,
+			Kind     = DownloadKind.Profile,
 			Title    = profile.Title,
 			CoverUrl = profile.AvatarUrl,
 			Quality  = "1080p",
-			State    = DownloadState.Queued,
+			State    = DownloadState.Waiting,
 			Episodes = profile.Videos.Count,
 			Folder   = Path.Combine(_saveFolder, "TikTok video", profile.Handle),
 			AddedAt  = ++_clock
@@ -230,7 +230,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 	/// Only Queued or Downloading can pause; other states come back unchanged, and Change then
 	/// raises nothing.
 	/// </summary>
-	public void Pause(string dramaId) => Change(dramaId, item => item.State is DownloadState.Queued or DownloadState.Downloading
+	public void Pause(string dramaId) => Change(dramaId, item => item.State is DownloadState.Waiting or DownloadState.Downloading
 		? item with { State = DownloadState.Paused }
 		: item);
 
@@ -239,7 +239,7 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 	/// Queued.
 	/// </summary>
 	public void Resume(string dramaId) => Change(dramaId, item => item.State is DownloadState.Paused
-		? item with { State = item.EpisodesDone > 0 ? DownloadState.Downloading : DownloadState.Queued }
+		? item with { State = item.EpisodesDone > 0 ? DownloadState.Downloading : DownloadState.Waiting }
 		: item);
 
 	/// <summary>Drops the row whatever its state. Confirmation, when wanted, is the caller's business.</summary>
@@ -251,17 +251,17 @@ public sealed class FakeDownloadQueue : IDownloadQueue
 	/// <summary>Failed → Queued in place, with the problem cleared.</summary>
 	public void Retry(string dramaId) => Change(dramaId, item => item.State is not DownloadState.Failed
 		? item
-		: item with { State = DownloadState.Queued, Problem = DownloadProblem.None, ProblemText = null, EpisodesFailed = 0 });
+		: item with { State = DownloadState.Waiting, Problem = DownloadProblem.None, ProblemText = null, EpisodesFailed = 0 });
 
 	/// <summary>Demo hook: marks the row failed with the given problem.</summary>
 	public void Fail(string dramaId, DownloadProblem problem)
 		=> Change(dramaId, item => item with { State = DownloadState.Failed, Problem = problem });
 
 	/// <summary>Every Finished row gone, at once.</summary>
-	public void ClearFinished() => Drop(item => item.State == DownloadState.Finished);
+	public void ClearFinished() => Drop(item => item.State == DownloadState.Done);
 
 	/// <summary>Drops every row that is neither finished nor failed.</summary>
-	public void StopAll() => Drop(item => item.State is not (DownloadState.Finished or DownloadState.Failed));
+	public void StopAll() => Drop(item => item.State is not (DownloadState.Done or DownloadState.Failed));
 
 	/// <summary>One row the way the real engine keeps it, from a seed entry's title and hue.</summary>
 	private DownloadItem Item(string id, DownloadState state, int episodes, int done = 0,

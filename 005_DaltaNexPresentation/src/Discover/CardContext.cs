@@ -10,4 +10,5 @@ public enum CardContext
     Ranking,
     Latest,
     Links,
+    New,
 }

@@ -109,7 +109,7 @@ public sealed class DownloadsViewModel : ObservableObject
 
     /// <summary>Queued or in progress.</summary>
     public int TransferringCount => _rows.Values.Count(row => row.State is
-        DownloadState.Queued or DownloadState.Preparing or DownloadState.Downloading or DownloadState.Muxing);
+        DownloadState.Waiting or DownloadState.Converting or DownloadState.Downloading or DownloadState.Merging);
     public int DoneCount => _rows.Values.Count(row => row.State == DownloadState.Done);
     public int FailedCount => _rows.Values.Count(row => row.State == DownloadState.Failed);
 
@@ -461,13 +461,13 @@ public sealed class DownloadsViewModel : ObservableObject
     }
 
     /// <summary>The ones still on the way</summary>
-    public int GoingCount => _rows.Values.Count(row => row.State is DownloadState.Queued or DownloadState.Downloading);
+    public int GoingCount => _rows.Values.Count(row => row.State is DownloadState.Waiting or DownloadState.Downloading);
 
-    private bool AnyGoing => _rows.Values.Any(row => row.State is DownloadState.Queued or DownloadState.Downloading);
+    private bool AnyGoing => _rows.Values.Any(row => row.State is DownloadState.Waiting or DownloadState.Downloading);
 
     public string PauseAllLabel => AnyGoing ? "Pause all" : "Resume all";
     public bool CanClearFinished => DoneCount > 0;
-    public bool ShowPauseAll => _rows.Values.Any(row => row.State is DownloadState.Downloading or DownloadState.Queued
+    public bool ShowPauseAll => _rows.Values.Any(row => row.State is DownloadState.Downloading or DownloadState.Waiting
         or DownloadState.Paused);
     public bool ShowStopAll => ActiveTabCount > 0;
     public string StopAllQuestion => $"Stop {Units.Count(ActiveTabCount, "download")}?";
@@ -482,7 +482,7 @@ public sealed class DownloadsViewModel : ObservableObject
         // Ids are collected before pausing, so queue events raised by Pause don't change the list
         // being walked.
         var dramaIds = _rows.Values
-            .Where(row => row.State is DownloadState.Queued or DownloadState.Downloading)
+            .Where(row => row.State is DownloadState.Waiting or DownloadState.Downloading)
             .OrderBy(row => row.AddedAt)
             .Select(row => row.DramaId)
             .ToList();

@@ -341,12 +341,9 @@ public sealed class LibraryViewModel : ObservableObject
                 ? item.Title + ", missing " + item.MissingCount.ToString(System.Globalization.CultureInfo.InvariantCulture) + " of " + Units.Count(item.Episodes, "episode")
                 : item.Title + ", " + Units.Count(item.EpisodesHave, "episode") + ", " + Units.Size(item.Bytes),
         };
-        card.Source = item.Drama;
-        card.Folder = item.Folder;
         // A card marked folder-only has no drama details behind it. UpdateAsync skips those items
         // when fetching missing episodes.
-        card.FolderOnly = !item.HasDrama;
-        return card;
+        return card with { Source = item.Drama, Folder = item.Folder, FolderOnly = !item.HasDrama };
     }
 
     private void Refresh()

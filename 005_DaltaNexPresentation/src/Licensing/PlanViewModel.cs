@@ -218,8 +218,8 @@ public sealed class PlanViewModel : ObservableObject
                 // A licence that won't activate anywhere wants the key, not a plan to buy.
                 Focus(ProblemFix is null ? AccountFocus.Key : AccountFocus.Done);
                 break;
-            case AccountOpening.Offer:
-            case AccountOpening.BuyWall:
+            case AccountOpening.Plans:
+            case AccountOpening.OutOfFree:
                 // One step to the buy, whichever door was used.
                 _plansRequest++;
                 Focus(AccountFocus.Done);

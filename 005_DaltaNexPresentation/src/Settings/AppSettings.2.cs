@@ -42,7 +42,7 @@ public sealed record AppSettings
     public ThemeMode Theme { get; init; } = ThemeMode.System;
 
     /// <summary>Route of the last shown page (for example <c>/search</c>), replayed on next launch.</summary>
-    public string LastPage { get; init; } = string.Empty;
+    public string LastPage { get; init; } = "browse";
 
     /// <summary>Main-window bounds; <see langword="null"/> when none have been saved yet.</summary>
     public WindowPlacement? Window { get; init; }
@@ -63,13 +63,13 @@ public sealed record AppSettings
     public bool Subtitles { get; init; } = true;
 
     /// <summary>Download page — merge fan-out into one MP4 after download.</summary>
-    public bool MergeAfterDownload { get; init; } = true;
+    public bool MergeAfterDownload { get; init; }
 
     /// <summary>Download page — delete fan-out after a successful merge.</summary>
-    public bool DeleteAfterMerge { get; init; } = true;
+    public bool DeleteAfterMerge { get; init; }
 
     /// <summary>Download page — stream-copy to H.264/AAC instead of re-encoding.</summary>
-    public bool H264Copy { get; init; } = true;
+    public bool H264Copy { get; init; }
 
     /// <summary>Download page — re-download every file even when present with matching size.</summary>
     public bool Overwrite { get; init; } = false;
@@ -84,7 +84,7 @@ public sealed record AppSettings
     public double PlayerRate { get; init; } = 1.0;
 
     /// <summary>Player preference — last soft-subtitle language the user picked, for example <c>eng</c>.</summary>
-    public string PlayerSubtitles { get; init; } = "eng";
+    public string PlayerSubtitles { get; init; } = string.Empty;
 
     /// <summary>Player preference — free drama IDs.</summary>
     public IReadOnlyList<string> PlayerFreeDramas { get; init; } = [];

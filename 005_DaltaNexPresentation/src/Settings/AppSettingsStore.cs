@@ -230,7 +230,7 @@ public sealed class AppSettingsStore
 
 		// An empty or inverted size isn't a window to put back
 		Window = settings.Window is { } placement && placement.Width > 0 && placement.Height > 0 ? settings.Window : null,
-		Filters = settings.Filters ?? [],
+		Filters = settings.Filters ?? new Dictionary<string, string>(),
 
 		// Deleting after a merge only ever goes with merging
 		DeleteAfterMerge = settings.MergeAfterDownload && settings.DeleteAfterMerge,

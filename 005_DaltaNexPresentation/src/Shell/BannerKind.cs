@@ -16,5 +16,8 @@ public enum BannerKind
     Success,
 
     /// <summary>Only information to show.</summary>
-    Info
+    Info,
+
+    /// <summary>Something went wrong.</summary>
+    Error
 }

@@ -1,14 +1,5 @@
 namespace DaltaNex.Presentation.Shell;
 
-public enum BannerKind
-{
-    None,
-    Info,
-    Success,
-    Warning,
-    Error,
-}
-
 /// <summary>
 /// The one app-wide status banner. `RevealAfter` keeps slow results from flickering;
 /// `HideAfter` lets transient success messages retire on their own (zero = no auto-hide).

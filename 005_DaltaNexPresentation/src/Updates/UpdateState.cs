@@ -21,6 +21,9 @@ public enum UpdateState
     /// <summary>The check or the update failed.</summary>
     Failed,
 
+    /// <summary>A check found a new version.</summary>
+    Found,
+
     /// <summary>An update is downloading right now.</summary>
     Downloading,
 
