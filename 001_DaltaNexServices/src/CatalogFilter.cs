@@ -1,3 +1,3 @@
 namespace DaltaNex.Services;
 
-public sealed record CatalogFilter(string Id, string Name, bool IsAll, int DateType);
+public sealed record CatalogFilter(string Id, string Name, bool IsAll = false, int DateType = 0);

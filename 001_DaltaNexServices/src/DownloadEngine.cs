@@ -592,7 +592,7 @@ public sealed class DownloadEngine
 
         var psi = MediaTools.Psi(ytdlp);
         foreach (var a in new[] { "--ignore-config", "--no-plugin-dirs",
-                            "https://www.tiktok.com/@_/video/" + episodeId, "--no-playlist", "--no-warnings",
+                            TikTokUrls.Base + "/@_/video/" + episodeId, "--no-playlist", "--no-warnings",
                             "--simulate", "-S", "res,br", "-f", "bv*+ba/b",
                             "--print", "%(height)s|%(vcodec)s" })
             psi.ArgumentList.Add(a);
@@ -604,7 +604,7 @@ public sealed class DownloadEngine
 
             try
             {
-                var (_, stdout) = await MediaTools.RunAsync(psi, ct);
+                var (_, stdout, _) = await MediaTools.RunAsync(psi, ct);
                 var line = stdout.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Contains('|'));
                 if (line == null) return null;
                 var parts = line.Split('|');
@@ -648,7 +648,7 @@ public sealed class DownloadEngine
     {
         if (!_gateChecking.Add(dramaId)) return;
         foreach (var j in Jobs)
-            if (j.DramaId == dramaId && j.Kind == JobKind.Drama && j.Status == DownloadStatus.Queued)
+            if (j.DramaId == dramaId && j.Kind == JobKind.Episode && j.Status == DownloadStatus.Queued)
                 j.StatusText = CheckingLicenceText;
         _ = RunGateAsync(dramaId);
     }
@@ -662,7 +662,7 @@ public sealed class DownloadEngine
         _ui.Post(() =>
         {
             _gateChecking.Remove(dramaId);
-            var waiting = Jobs.Where(j => j.DramaId == dramaId && j.Kind == JobKind.Drama
+            var waiting = Jobs.Where(j => j.DramaId == dramaId && j.Kind == JobKind.Episode
                 && j.Status == DownloadStatus.Queued).ToList();
             if (r.Allowed)
             {
@@ -735,7 +735,7 @@ public sealed class DownloadEngine
         {
             if (_running >= total) break;
             if (!(job.IsDownload && job.Status == DownloadStatus.Queued)) continue;
-            if (job.Kind == JobKind.Drama && !Entitled(job.DramaId)) continue;
+            if (job.Kind == JobKind.Episode && !Entitled(job.DramaId)) continue;
             string slot = SlotOf(job);
             if (!(active.TryGetValue(slot, out int used) ? used < _maxConcurrent : active.Count < _maxSeries)) continue;
 
@@ -745,7 +745,7 @@ public sealed class DownloadEngine
             job.StatusText = "Starting…";
             var toRun = job;
             // A drama found unlicensed is downloaded on the free plan.
-            bool freePlan = job.Kind == JobKind.Drama && DownloadGate != null
+            bool freePlan = job.Kind == JobKind.Episode && DownloadGate != null
                 && _entitled.TryGetValue(job.DramaId, out var ok) && !ok;
             var jobToken = new CancellationTokenSource();
             job.Cts = jobToken;
@@ -1003,7 +1003,7 @@ public sealed class DownloadEngine
     // beside its final file.
     internal static void SweepLeftovers(string dir, DownloadJob job)
     {
-        if (job.Kind != JobKind.Drama) return;
+        if (job.Kind != JobKind.Episode) return;
         try
         {
             foreach (var file in EpisodeNames.FilesOf(dir, job.Number).ToList())
@@ -1066,7 +1066,7 @@ public sealed class DownloadEngine
         }
         catch (InvalidOperationException) { return DirectOutcome.NotThisWay; }
 
-        if (job.Kind == JobKind.Drama && !string.IsNullOrWhiteSpace(job.SubLangs))
+        if (job.Kind == JobKind.Episode && !string.IsNullOrWhiteSpace(job.SubLangs))
         {
             var tracks = await DirectEpisode.SubtitlesAsync(offer, job.SubLangs,
                 Path.Combine(outDir, EpisodeNames.Stem(job.Number)), ct);
@@ -1306,7 +1306,7 @@ public sealed class DownloadEngine
             "--ignore-config",
             "--no-plugin-dirs",
             // A clean address built from the id.
-            "https://www.tiktok.com/@_/video/" + job.EpisodeId,
+            TikTokUrls.Base + "/@_/video/" + job.EpisodeId,
             "--no-playlist", "--newline", "--no-color", "--no-warnings",
             "--retries", "3", "--fragment-retries", "3",
             "--concurrent-fragments", FragmentConnections.ToString(),
@@ -1381,7 +1381,7 @@ public sealed class DownloadEngine
 
         var psi = MediaTools.Psi(ytdlp);
         foreach (var a in new[] { "--ignore-config", "--no-plugin-dirs",
-                "https://www.tiktok.com/@_/video/" + episodeId, "--no-playlist",
+                TikTokUrls.Base + "/@_/video/" + episodeId, "--no-playlist",
                 "--no-warnings", "-F" })
             psi.ArgumentList.Add(a);
         var cookies = CookieStore.ForTool();
@@ -1391,7 +1391,7 @@ public sealed class DownloadEngine
 
             try
             {
-                var (_, stdout) = await MediaTools.RunAsync(psi, ct);
+                var (_, stdout, _) = await MediaTools.RunAsync(psi, ct);
 
                 var byHeight = new Dictionary<int, (bool Hevc, bool H264)>();
                 foreach (System.Text.RegularExpressions.Match m in

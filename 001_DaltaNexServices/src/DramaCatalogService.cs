@@ -2,15 +2,6 @@ using DaltaNex.Models;
 
 namespace DaltaNex.Services;
 
-/// <summary>
-/// Shelves a query can name, either trending or tagged.
-/// </summary>
-public enum CatalogShelf
-{
-    Trending,
-    Tagged
-}
-
 public sealed record CatalogQuery(
     CatalogShelf Shelf,
     string StoreRegion,

@@ -6,24 +6,24 @@ namespace DaltaNex.Services;
 public static class EngineLifetime
 {
     /// <summary>Clear run files and tool temp files left by an unclean prior exit.
-    /// <see cref="CookieStore.SweepRunFiles"/> passes force=false here: at startup
-    /// a live recognizer may already own a token file.</summary>
+    /// <see cref="CookieStore.SweepRunFiles"/> runs its startup sweep here: only the run
+    /// folders of processes no longer running, so a concurrent instance keeps its files.</summary>
     public static void Starting()
     {
         CookieStore.SweepRunFiles(false);
         MediaTools.SweepToolTemp();
     }
 
-    /// <summary>Last-chance cleanup on graceful engine exit. This runs the FORCED
-    /// sweeps, including the cookie token.</summary>
+    /// <summary>Last-chance cleanup on graceful engine exit: this process's own run
+    /// files, tool temp and previews.</summary>
     public static void Exiting()
     {
         // Child tools are ended first so none is still writing temp or token files while the
         // sweeps below delete them; the three-second wait bounds how long exit can stall.
         ChildProcessJob.EndAll(System.TimeSpan.FromSeconds(3));
         MediaTools.SweepToolTemp(System.TimeSpan.FromSeconds(4));
-        // Forced here, unlike at start, because no recognizer outlives exit.
-        CookieStore.SweepRunFiles(force: true);
+        // Only this process's own cookie files and run folder: another instance may still be running.
+        CookieStore.SweepRunFiles(ownOnly: true);
         Maintenance.SweepPreviews();
     }
 }

@@ -63,7 +63,7 @@ public static partial class EpisodeFormats
 
 	private static async Task<PageRead> FetchAsync(string episodeId)
 	{
-		var page = "https://www.tiktok.com/@_/video/" + episodeId;
+		var page = TikTokUrls.Base + "/@_/video/" + episodeId;
 		var wide = new List<string>();
 		string? html;
 		try

@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 
 namespace DaltaNex.Services;
 
-/// Move a path to the Windows Recycle Bin (SHFileOperation) instead of deleting it outright —
-/// a recoverable delete for completed videos and covers.
+/// Move a path to the Windows Recycle Bin (SHFileOperation) — elsewhere to the desktop's trash
+/// (`gio trash`) — instead of deleting it outright: a recoverable delete for completed videos and covers.
 public static class RecycleBin
 {
     private const uint FO_DELETE = 0x0003;
@@ -36,6 +36,7 @@ public static class RecycleBin
         // nonexistent source.
         if (string.IsNullOrEmpty(path)
             || (!System.IO.Directory.Exists(path) && !System.IO.File.Exists(path))) return false;
+        if (!OperatingSystem.IsWindows()) return Trash(path);
         var op = new SHFILEOPSTRUCT
         {
             wFunc = FO_DELETE,
@@ -46,5 +47,19 @@ public static class RecycleBin
         // A zero return alone is not enough: fAnyOperationsAborted is non-zero when part of the
         // operation was cancelled, which also reports false.
         return SHFileOperation(ref op) == 0 && op.fAnyOperationsAborted == 0;
+    }
+
+    /// GLib's `gio trash`; true only when the path has left its place.
+    private static bool Trash(string path)
+    {
+        try
+        {
+            using var gio = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gio")
+                { ArgumentList = { "trash", "--", path }, RedirectStandardError = true });
+            gio!.StandardError.ReadToEnd();
+            gio.WaitForExit();
+            return gio.ExitCode == 0 && !System.IO.Directory.Exists(path) && !System.IO.File.Exists(path);
+        }
+        catch (System.ComponentModel.Win32Exception) { return false; }   // no gio on this machine
     }
 }

@@ -17,7 +17,7 @@ public static class SubtitleService
         if (ytDlp is null || !DownloadJob.IsValidId(episodeId)) return new List<string>();
         var psi = MediaTools.Psi(ytDlp);
         foreach (string a in new[] { "--ignore-config", "--no-plugin-dirs",
-            $"https://www.tiktok.com/@_/video/{episodeId}", "--list-subs", "--skip-download",
+            $"{TikTokUrls.Base}/@_/video/{episodeId}", "--list-subs", "--skip-download",
             "--no-warnings", "--no-color" })
             psi.ArgumentList.Add(a);
         // The cookie file is disposed when the method returns, after yt-dlp has finished reading

@@ -22,6 +22,15 @@ public static class ToolBootstrapper
     /// <summary>Gets any missing tool. `log` reports one-line status; throws if a download fails.</summary>
     public static async Task EnsureAsync(IProgress<string> log = null, CancellationToken ct = default)
     {
+        // Off Windows nothing is downloaded: the system's packages provide the tools, so only
+        // what is still missing is named.
+        if (!OperatingSystem.IsWindows())
+        {
+            var missing = new[] { ToolLocator.HasYtDlp ? null : "yt-dlp", ToolLocator.HasFfmpeg ? null : "ffmpeg" }.OfType<string>();
+            log?.Report(ToolLocator.Ready ? "Tools ready."
+                : $"Tools missing — install {string.Join(" and ", missing)} with your package manager (e.g. apt install {string.Join(" ", missing)}).");
+            return;
+        }
         // The tools folder must exist before anything is downloaded into it.
         Directory.CreateDirectory(ToolLocator.ToolsDir);
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
@@ -57,6 +66,8 @@ public static class ToolBootstrapper
     {
         // A current folder build already exists, so there is nothing to do.
         if (ToolLocator.HasCurrentFolderBuild) return;
+        // The folder build is a Windows one; elsewhere the system's yt-dlp is used.
+        if (!OperatingSystem.IsWindows()) return;
         var fetched = Path.Combine(ToolLocator.ToolsDir, "yt-dlp-folder.fetched");
         // A throttle marker. Within 20 hours of the last successful swap, nothing is downloaded,
         // even if the folder later went missing.

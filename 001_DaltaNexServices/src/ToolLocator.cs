@@ -1,7 +1,7 @@
 namespace DaltaNex.Services;
 
 /// <summary>Finds the tools: a copy in the app's own tools folder first, then the per-user one that
-/// ToolBootstrapper downloads into.</summary>
+/// ToolBootstrapper downloads into. Off Windows, the system's own on PATH.</summary>
 public static partial class ToolLocator
 {
     /// <summary>Smaller than this, a yt-dlp.exe is taken as a broken or stub download.</summary>
@@ -31,6 +31,8 @@ public static partial class ToolLocator
     /// </summary>
     internal static string Find(string exe, long minBytes = 0)
     {
+        // Off Windows the tools come from the system's packages: on PATH, no ".exe", no size floor.
+        if (!OperatingSystem.IsWindows()) return OnPath(Path.GetFileNameWithoutExtension(exe));
         // The order is app folder, then per-user folder.
         foreach (var dir in new[] { AppToolsDir, ToolsDir })
         {

@@ -1,0 +1,140 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using DaltaNex.App;
+using DaltaNex.Presentation.Updates;
+
+namespace DaltaNex.Tests;
+
+/// <summary>
+/// AppUpdater over the real Velopack engine, against a feed folder this test writes and serves on
+/// loopback (the engine then stands the install in at version 1.0.0).
+/// </summary>
+public sealed class UpdateEngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("daltanex-updates-").FullName;
+    private readonly HttpListener _http = new();
+    private readonly string _feed;
+
+    public UpdateEngineTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _feed = $"http://localhost:{port}/tiktok/win/";
+        _http.Prefixes.Add($"http://localhost:{port}/");
+        _http.Start();
+        _ = ServeAsync();
+    }
+
+    [Fact]
+    public async Task A_newer_release_is_found_downloaded_with_its_hash_checked_and_ready()
+    {
+        Publish("1.1.0", "- Faster lists");
+        var (updater, states, _) = Start();
+        var percents = new List<int>();
+        updater.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppUpdater.DownloadPercent)) percents.Add(updater.DownloadPercent); };
+
+        await updater.CheckNowAsync();
+
+        Assert.Equal([UpdateState.Checking, UpdateState.Downloading, UpdateState.Ready], states);
+        Assert.Equal(("1.1.0", "- Faster lists"), (updater.ReadyVersion, updater.ReadyNotes));
+        Assert.Equal(100, percents[^1]);
+        Assert.True(File.Exists(Path.Combine(_dir, "packages", "DaltaNex-1.1.0-full.nupkg")));
+    }
+
+    [Fact]
+    public async Task No_newer_release_is_up_to_date()
+    {
+        Publish("1.0.0", "");
+        var (updater, states, answers) = Start();
+
+        await updater.CheckNowAsync();
+
+        Assert.Equal([UpdateState.Checking, UpdateState.UpToDate], states);
+        Assert.Equal(["up to date"], answers);
+    }
+
+    [Theory]
+    [InlineData(false)] // the feed is unreachable
+    [InlineData(true)]  // the package differs from the hash the feed gives
+    public async Task A_check_or_download_that_fails_ends_failed(bool tampered)
+    {
+        Publish("1.1.0", "");
+        if (tampered)
+        {
+            var package = Path.Combine(_dir, "feed", "DaltaNex-1.1.0-full.nupkg");
+            var bytes = File.ReadAllBytes(package);
+            bytes[^1] ^= 1;
+            File.WriteAllBytes(package, bytes);
+        }
+        else
+        {
+            _http.Stop();
+        }
+        var (updater, states, answers) = Start();
+
+        await updater.CheckNowAsync();
+
+        Assert.Equal(UpdateState.Failed, states[^1]);
+        Assert.Equal(["failed"], answers);
+        Assert.False(File.Exists(Path.Combine(_dir, "packages", "DaltaNex-1.1.0-full.nupkg")));
+    }
+
+    public void Dispose()
+    {
+        _http.Close();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private (AppUpdater Updater, List<UpdateState> States, List<string> Answers) Start()
+    {
+        var engine = VelopackUpdateEngine.Create(_feed, "1.0.0", Path.Combine(_dir, "packages"), _ => { })!;
+        var updater = new AppUpdater(engine, TimeProvider.System, "1.0.0", () => false, () => { });
+        var states = new List<UpdateState>();
+        var answers = new List<string>();
+        updater.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppUpdater.State)) states.Add(updater.State); };
+        updater.ManualCheckUpToDate += (_, _) => answers.Add("up to date");
+        updater.ManualCheckFailed += (_, _) => answers.Add("failed");
+        updater.Restore(checksAutomatically: false, lastCheck: null);
+        updater.Start();
+        return (updater, states, answers);
+    }
+
+    // A release as Velopack's feed lists it: the package (a zip with its nuspec) and releases.win.json.
+    private void Publish(string version, string notes)
+    {
+        var feed = Directory.CreateDirectory(Path.Combine(_dir, "feed")).FullName;
+        var file = $"DaltaNex-{version}-full.nupkg";
+        using (var zip = ZipFile.Open(Path.Combine(feed, file), ZipArchiveMode.Create))
+        using (var nuspec = new StreamWriter(zip.CreateEntry("DaltaNex.nuspec").Open()))
+            nuspec.Write($"<package><metadata><id>DaltaNex</id><version>{version}</version></metadata></package>");
+        var bytes = File.ReadAllBytes(Path.Combine(feed, file));
+        var asset = new
+        {
+            PackageId = "DaltaNex", Version = version, Type = "Full", FileName = file,
+            SHA1 = Convert.ToHexString(SHA1.HashData(bytes)), SHA256 = Convert.ToHexString(SHA256.HashData(bytes)),
+            Size = bytes.Length, NotesMarkdown = notes,
+        };
+        File.WriteAllText(Path.Combine(feed, "releases.win.json"), JsonSerializer.Serialize(new { Assets = new[] { asset } }));
+    }
+
+    private async Task ServeAsync()
+    {
+        while (_http.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _http.GetContextAsync(); }
+            catch (Exception) { return; }
+            var path = Path.Combine(_dir, "feed", Path.GetFileName(context.Request.Url!.AbsolutePath));
+            if (File.Exists(path))
+                await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(path));
+            else
+                context.Response.StatusCode = 404;
+            context.Response.Close();
+        }
+    }
+}
