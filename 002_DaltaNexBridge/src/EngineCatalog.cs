@@ -80,7 +80,7 @@ public sealed partial class EngineCatalog : ICatalogService
         var dateType = 0;
         // Filters only apply to the Browse shelf; other shelves ignore any chosen options and
         // never fetch the filter rows.
-        if (request.Shelf == Shelf.Browse && request.OptionIds.Count > 0)
+        if (request.Shelf == Shelf.All && request.OptionIds.Count > 0)
         {
             (tags, dateType) = TikTokFilter(
                 await Run(() => _catalog.GetFiltersAsync(cancellationToken)),
@@ -89,11 +89,11 @@ public sealed partial class EngineCatalog : ICatalogService
 
         var shelf = request.Shelf switch
         {
-            Shelf.Ongoing => CatalogShelf.Ongoing,
-            Shelf.Completed => CatalogShelf.Completed,
-            Shelf.Popular => CatalogShelf.Popular,
-            Shelf.Browse => CatalogShelf.New,
-            _ => CatalogShelf.New,
+            Shelf.Latest => CatalogShelf.Latest,
+            Shelf.Trending => CatalogShelf.Trending,
+            Shelf.NewReleases => CatalogShelf.NewReleases,
+            Shelf.All => CatalogShelf.All,
+            _ => CatalogShelf.All,
         };
         var query = new CatalogQuery(shelf, "auto", tags, dateType);
         var page = await Run(() => _catalog.GetPageAsync(query, cursor ?? "", cancellationToken, 20));
@@ -246,9 +246,9 @@ public sealed partial class EngineCatalog : ICatalogService
 
             // Classifies the line itself for the card's source: a profile URL, 6 to 25 digits on
             // their own, or otherwise a link.
-            var source = Profile().IsMatch(line) ? LinkSource.Profile
-                : BareId().IsMatch(line) ? LinkSource.BareId
-                : LinkSource.Link;
+            var source = Profile().IsMatch(line) ? LinkSource.CreatorProfile
+                : BareId().IsMatch(line) ? LinkSource.DramaId
+                : LinkSource.ShareLink;
             var fresh = false;
             foreach (var drama in result.Dramas)
             {

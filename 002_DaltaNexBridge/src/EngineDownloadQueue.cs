@@ -137,8 +137,8 @@ public sealed class EngineDownloadQueue : IDownloadQueue
             cancellationToken.ThrowIfCancellationRequested();
             // A new planner is made for each request; the drama's id and episodes come from its
             // details or seed.
-            var drama = await new DownloadPlanner().DetailsOrSeedAsync(
-                request.Drama, _engine.Folder, cancellationToken);
+            var drama = await new DownloadPlanner(_lists).DetailsOrSeedAsync(
+                request.Drama, _engine.OutputRoot, cancellationToken);
 
             // The refusal is per drama, so one refused drama does not turn away the rest of the
             // selection: they are enqueued as usual and the drama is listed among those held.
@@ -158,7 +158,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
             // Only unfinished download jobs count as queued; a finished drama can be added again
             // for episodes it doesn't have yet.
             if (InQueue(drama.Id)) { already.Add(drama.Id); continue; }
-            var wanted = request.EpisodeNumbers?.ToHashSet();
+            var wanted = request.Episodes?.ToHashSet();
             var listed = Listed(drama.Id).Select(job => job.EpisodeId).ToHashSet(StringComparer.Ordinal);
             var available = drama.Episodes
                 .Where(episode => (wanted is null || wanted.Contains(episode.Number)) && !listed.Contains(episode.Id))
@@ -168,7 +168,27 @@ public sealed class EngineDownloadQueue : IDownloadQueue
             if (available.Length == 0 && Listed(drama.Id).Count > 0) already.Add(drama.Id);
             else
             {
-                _engine.Enqueue(request);
+                // One job per episode, with the request's quality and subtitles, else the options'.
+                var quality = request.Quality ?? _options.Current.Quality;
+                var subtitles = request.Subtitles ?? (_options.Current.Subtitles ? ".*" : "");
+                var facts = drama.Drama;
+                _engine.EnqueueRange(available.Select(episode => new DownloadJob
+                {
+                    Kind = JobKind.Episode,
+                    DramaId = drama.Id,
+                    DramaName = facts.Name.Length > 0 ? facts.Name : request.Drama.Title,
+                    Number = episode.Number,
+                    EpisodeId = episode.Id,
+                    Desc = episode.Desc,
+                    Quality = quality,
+                    Codec = EngineDownloadOptions.CodecFor(quality),
+                    SubLangs = subtitles,
+                    CoverUrl = facts.CoverUrl ?? request.Drama.CoverUrl,
+                    DramaNumVideos = facts.NumVideos > 0 ? facts.NumVideos : drama.Episodes.Count,
+                    DramaNumWatched = facts.NumWatched,
+                    DramaLanguage = facts.Language,
+                    DramaCreateTime = facts.CreateTime,
+                }));
                 added.Add(drama.Id);
             }
         }
@@ -236,7 +256,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
 
     /// <summary>Video jobs listed under <paramref name="group"/> that have not been removed.</summary>
     private List<DownloadJob> Listed(string group) => _engine.Jobs
-        .Where(job => job.Kind == JobKind.Video && job.DramaId == group && job.Status != DownloadStatus.Removed)
+        .Where(job => job.Kind == JobKind.Video && job.DramaId == group && job.Status != DownloadStatus.Canceled)
         .ToList();
 
     /// <summary>
@@ -250,7 +270,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
         var already = new List<string>();
         foreach (var group in groups)
         {
-            var failed = Listed(group).Where(job => job.Status == DownloadStatus.Failed && job.CanRetry).ToList();
+            var failed = Listed(group).Where(job => job.Status == DownloadStatus.Error && job.CanRetry).ToList();
             // Retry is called while walking a copied list, since retrying changes job statuses.
             foreach (var job in failed) _engine.Retry(job);
             (failed.Count > 0 ? added : already).Add(group);
@@ -369,7 +389,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
         {
             // ItemOf builds its own job snapshot here, and a group it turns into no row is
             // skipped.
-            if (ItemOf(group) is { State: DownloadState.Finished }) _engine.RemoveGroup(group);
+            if (ItemOf(group) is { State: DownloadState.Done }) _engine.RemoveGroup(group);
         }
     }
 
@@ -386,8 +406,8 @@ public sealed class EngineDownloadQueue : IDownloadQueue
     /// <summary>Not saved yet: pending, running, waiting, paused, or failed only because the
     /// licence check held it.</summary>
     private static bool IsUnfinished(DownloadJob job) =>
-        job.Status is DownloadStatus.Pending or DownloadStatus.Running or DownloadStatus.Paused or DownloadStatus.Waiting
-            || (job.BlockedByLicence && job.Status == DownloadStatus.Failed);
+        job.Status is DownloadStatus.Queued or DownloadStatus.Downloading or DownloadStatus.Paused or DownloadStatus.Merging
+            || (job.BlockedByLicence && job.Status == DownloadStatus.Error);
 
     private DownloadGroup? GroupOf(string dramaId) => _engine.Groups.FirstOrDefault(group => group.DramaId == dramaId);
 
@@ -527,7 +547,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
             // Needs both a prior state and a transition into Finished plus newly completed
             // episodes; a drama already finished when the queue starts, or one re-listed with
             // nothing new done, raises nothing.
-            if (item.State == DownloadState.Finished && wasState && previousState != DownloadState.Finished
+            if (item.State == DownloadState.Done && wasState && previousState != DownloadState.Done
                 && item.EpisodesDone > wasDone)
                 DramaFinished?.Invoke(this, item);
         }
@@ -573,41 +593,41 @@ public sealed class EngineDownloadQueue : IDownloadQueue
         // still held by its group doesn't affect the row.
         var jobs = group.Jobs.Where(live.Contains).ToList();
         // Returns null for a group with no live jobs, so it gets no row; Build skips it.
-        if (jobs.Count == 0 || jobs.All(job => job.Status == DownloadStatus.Removed)) return null;
-        var items = jobs.Where(job => job.IsDownload && job.Status != DownloadStatus.Removed).ToList();
+        if (jobs.Count == 0 || jobs.All(job => job.Status == DownloadStatus.Canceled)) return null;
+        var items = jobs.Where(job => job.IsDownload && job.Status != DownloadStatus.Canceled).ToList();
         // The info job is any non-download job still pending or running; the last one wins when
         // several are listed.
-        var info = jobs.LastOrDefault(job => !job.IsDownload && job.Status is DownloadStatus.Pending or DownloadStatus.Running);
+        var info = jobs.LastOrDefault(job => !job.IsDownload && job.Status is DownloadStatus.Queued or DownloadStatus.Downloading);
 
         var downloads = !jobs.Any(job => job.Kind == JobKind.Video) ? DownloadKind.Drama
             : jobs.Any(job => job.FromProfile) ? DownloadKind.Profile : DownloadKind.Video;
 
-        var done = items.Count(job => job.Status == DownloadStatus.Completed);
-        var refused = items.Count(job => job.BlockedByLicence && job.Status == DownloadStatus.Failed);
-        var failed = items.Count(job => job.Status == DownloadStatus.Failed && !job.BlockedByLicence);
+        var done = items.Count(job => job.Status == DownloadStatus.Done);
+        var refused = items.Count(job => job.BlockedByLicence && job.Status == DownloadStatus.Error);
+        var failed = items.Count(job => job.Status == DownloadStatus.Error && !job.BlockedByLicence);
         // The order sets precedence: any running download beats merging or preparing, then
         // waiting, paused, licence-held, failed, and Finished only when none of those apply. A
         // drama with one running and one failed job shows Running.
-        var state = items.Any(job => job.Status == DownloadStatus.Running) ? DownloadState.Running
-            : info is { Status: DownloadStatus.Running }
-                ? info.Kind == JobKind.Merge ? DownloadState.Merging : DownloadState.Preparing
-            : items.Any(job => job.Status == DownloadStatus.Pending) || info is not null ? DownloadState.Waiting
+        var state = items.Any(job => job.Status is DownloadStatus.Downloading or DownloadStatus.Merging) ? DownloadState.Downloading
+            : info is { Status: DownloadStatus.Downloading }
+                ? info.Kind == JobKind.Merge ? DownloadState.Merging : DownloadState.Converting
+            : items.Any(job => job.Status == DownloadStatus.Queued) || info is not null ? DownloadState.Waiting
             : items.Any(job => job.Status == DownloadStatus.Paused) ? DownloadState.Paused
-            : refused > 0 ? DownloadState.Limited
-            : failed > 0 ? DownloadState.NeedsYou : DownloadState.Finished;
+            : refused > 0 ? DownloadState.Held
+            : failed > 0 ? DownloadState.Failed : DownloadState.Done;
 
         // Until the episodes are listed, the info job's count stands in.
         var total = items.Count > 0 ? items.Count : info?.DramaNumVideos ?? 0;
 
-        var progress = state is DownloadState.Merging or DownloadState.Preparing
+        var progress = state is DownloadState.Merging or DownloadState.Converting
             ? (info?.Progress ?? 0) / 100
-            : items.Count > 0 ? items.Average(job => job.Status == DownloadStatus.Completed ? 100 : job.Progress) / 100 : 0;
+            : items.Count > 0 ? items.Average(job => job.Status == DownloadStatus.Done ? 100 : job.Progress) / 100 : 0;
 
         var folder = group.OutputPath;
         // Forgetting the measured size once a drama leaves Finished makes it measured again after
         // a retry completes.
-        if (state != DownloadState.Finished) _doneBytes.Remove(group.DramaId);
-        var problem = items.FirstOrDefault(job => job.Status == DownloadStatus.Failed && !job.BlockedByLicence);
+        if (state != DownloadState.Done) _doneBytes.Remove(group.DramaId);
+        var problem = items.FirstOrDefault(job => job.Status == DownloadStatus.Error && !job.BlockedByLicence);
         var (failure, problemText) = problem is null ? (DownloadProblem.None, null)
             : ProblemOf(problem, failed, total, SignedIn(), downloads);
         var quality = items.FirstOrDefault()?.Quality ?? "";
@@ -623,18 +643,18 @@ public sealed class EngineDownloadQueue : IDownloadQueue
             EpisodesDone = done,
             EpisodesFailed = failed,
             Progress = Math.Clamp(progress, 0, 1),
-            BytesPerSecond = items.Where(job => job.Status == DownloadStatus.Running).Sum(job => ParseSpeed(job.Speed)),
+            BytesPerSecond = items.Where(job => job.Status == DownloadStatus.Downloading).Sum(job => ParseSpeed(job.Speed)),
             MinutesLeft = MinutesLeft(group.DramaId, state, progress),
-            Bytes = state != DownloadState.Finished ? 0
+            Bytes = state != DownloadState.Done ? 0
                 : DoneBytes(group.DramaId, folder,
                     downloads != DownloadKind.Drama ? [.. items.Select(job => job.VideoFile).OfType<string>()] : null),
             Folder = folder,
             Problem = failure,
             ProblemText = problemText,
-            HoldReason = state == DownloadState.Limited
+            HoldReason = state == DownloadState.Held
                 ? _holds.TryGetValue(group.DramaId, out var hold) ? hold.Reason : "limit" : null,
             WaitingForLicence = state == DownloadState.Waiting
-                && items.Any(job => job.Status == DownloadStatus.Pending && job.StatusText == "Checking licence…"),
+                && items.Any(job => job.Status == DownloadStatus.Queued && job.StatusText == DownloadEngine.CheckingLicenceText),
             FreeLimit = _holds.TryGetValue(group.DramaId, out var hold2) && hold2.Limit > 0 ? hold2.Limit : 2,
             AddedAt = _order.GetValueOrDefault(group),
             Kind = downloads,
@@ -650,8 +670,8 @@ public sealed class EngineDownloadQueue : IDownloadQueue
 
         // Without a session, "No video formats found" is treated as the video being unavailable
         // rather than as a tool fault.
-        if (kind == ToolErrorKind.NotFound || !signedIn && text.Contains("No video formats found", StringComparison.OrdinalIgnoreCase))
-            return (DownloadProblem.NotAvailable, null);
+        if (kind == ToolErrorKind.NotAvailable || !signedIn && text.Contains("No video formats found", StringComparison.OrdinalIgnoreCase))
+            return (DownloadProblem.Other, null);
 
         // A single video needs no count.
         var single = downloads == DownloadKind.Video;
@@ -663,21 +683,21 @@ public sealed class EngineDownloadQueue : IDownloadQueue
         // what someone needs to report why something did fail.
         var plain = kind switch
         {
-            ToolErrorKind.Missing => "the download tools are missing. Retry fetches them.",
-            ToolErrorKind.Rejected => "not available on TikTok right now",
+            ToolErrorKind.ToolsMissing => "the download tools are missing. Retry fetches them.",
+            ToolErrorKind.SignIn => "not available on TikTok right now",
             ToolErrorKind.RateLimited => "TikTok is busy. Retry in a few minutes.",
             ToolErrorKind.Network => "TikTok couldn't be reached. Check your connection, then retry.",
             ToolErrorKind.Disk => "the files couldn't be saved. Check the folder and its free space.",
             _ => null,
         };
         if (plain is { } reason)
-            return (DownloadProblem.ToolProblem, single ? char.ToUpperInvariant(reason[0]) + reason[1..] : $"{prefix} · {reason}");
+            return (DownloadProblem.Other, single ? char.ToUpperInvariant(reason[0]) + reason[1..] : $"{prefix} · {reason}");
 
         var details = ToolErrors.Clean(text);
         // Cut at 90 characters with an ellipsis so a long tool message doesn't overflow the row.
         if (details.Length > 90) details = details[..90].TrimEnd() + "…";
-        if (single) return (DownloadProblem.ToolProblem, details.Length > 0 ? details : null);
-        return (DownloadProblem.ToolProblem, details.Length > 0 ? $"{prefix} · {details}" : prefix);
+        if (single) return (DownloadProblem.Other, details.Length > 0 ? details : null);
+        return (DownloadProblem.Other, details.Length > 0 ? $"{prefix} · {details}" : prefix);
     }
 
     /// <summary>"1.5 MB/s" → bytes per second. 0 for a reading that isn't one.</summary>
@@ -698,7 +718,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
     // progress was made; the reading is dropped once the drama stops running.
     private int? MinutesLeft(string dramaId, DownloadState state, double progress)
     {
-        if (state != DownloadState.Running) { _pace.Remove(dramaId); return null; }
+        if (state != DownloadState.Downloading) { _pace.Remove(dramaId); return null; }
 
         var now = _time.GetUtcNow();
         // The first running reading only sets the baseline; the baseline is never moved

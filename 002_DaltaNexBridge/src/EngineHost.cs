@@ -169,7 +169,7 @@ public sealed class EngineHost
     /// </summary>
     public static string? OldTheme =>
         File.Exists(Path.Combine(AppPaths.DataDir, "settings.json"))
-            ? AppSettings.Current.Skin
+            ? Services.AppSettings.Current.Skin
             : null;
 
     /// <summary>
@@ -203,7 +203,7 @@ public sealed class EngineHost
     /// </summary>
     public void ResetSettings()
     {
-        AppSettings.Reset();
+        Services.AppSettings.Reset();
         _options.Reload();
     }
 

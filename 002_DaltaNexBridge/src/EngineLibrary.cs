@@ -145,7 +145,7 @@ public sealed class EngineLibrary : ILibrary
                 Kind = JobKind.Merge,
                 CoverUrl = item.CoverUrl,
                 DramaNumVideos = item.EpisodesHave
-            }, (log, pct, ct) => LibraryService.MergeAsync(series, log, ct, progress: pct));
+            }, (log, pct, ct) => LibraryService.MergeAsync(series, log, ct, pct: pct));
         }
     }
 
@@ -179,7 +179,7 @@ public sealed class EngineLibrary : ILibrary
             try
             {
                 var outcome = await LibraryService.MergeDramaAsync(
-                    series, log, ct, progress: pct);
+                    series, log, ct, pct: pct);
                 // Without deletion the source episodes stay on disk; the merged record then
                 // decides what FilesIn serves.
                 if (!deleteEpisodes) return outcome.Message;

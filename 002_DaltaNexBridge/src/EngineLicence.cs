@@ -99,18 +99,18 @@ public sealed class EngineLicence : ILicence
     public async Task<CheckoutStart> StartCheckoutAsync(string planId,
         CancellationToken cancellationToken = default)
     {
-        var (url, sessionId, outcome) =
+        var (sessionId, url, outcome) =
             await PurchaseService.StartCheckoutAsync(planId, cancellationToken);
         // A URL is passed on only when the outcome is "opened"; any other outcome hands the shell
         // no link to retry.
-        return new CheckoutStart(Url: outcome == "opened" ? url : null, sessionId, outcome);
+        return new CheckoutStart(sessionId, outcome == "opened" ? url : null, outcome);
     }
 
     public async Task<LicenceResult> WaitForCheckoutAsync(string sessionId,
         CancellationToken cancellationToken = default)
     {
         var result = await PurchaseService.WaitAndActivateAsync(
-            sessionId, cancellationToken: cancellationToken);
+            sessionId, null, cancellationToken);
         return await AfterActionAsync(result, "checkout");
     }
 
@@ -152,7 +152,7 @@ public sealed class EngineLicence : ILicence
         Id: plan.Id,
         Title: plan.Title,
         Price: plan.Price,
-        Cadence: plan.Interval switch
+        Period: plan.Interval switch
         {
             "/mo" => "per month",
             "/yr" => "per year",

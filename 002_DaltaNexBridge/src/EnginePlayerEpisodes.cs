@@ -1,6 +1,5 @@
 using System.IO;
 using System.Collections.Concurrent;
-using DaltaNex.Engine;
 using DaltaNex.Models;
 using DaltaNex.Presentation.Player;
 using DaltaNex.Services;
@@ -93,7 +92,7 @@ public sealed class EnginePlayerEpisodes : IPlayerEpisodes {
     private async Task<IReadOnlyList<PlayerSubtitle>> SubtitlesAsync(string episodeId,
         string video, int episode, CancellationToken cancellationToken) {
         try {
-            IReadOnlyList<(string Path, string Lang)> raw =
+            IReadOnlyList<(string Lang, string Path)> raw =
                 await engine.FetchPlayerSubtitlesAsync(episodeId, video, cancellationToken);
             // Logged only when there are subtitles. An empty list is a normal answer.
             if (raw.Count > 0)
@@ -141,7 +140,7 @@ public sealed class EnginePlayerEpisodes : IPlayerEpisodes {
     private async Task<string> EpisodeIdAsync(string dramaId, int episode,
         CancellationToken cancellationToken) {
         // Runs before any lookup, so missing tools fail with the same advice ProblemFor gives for
-        // ToolErrorKind.Tools.
+        // ToolErrorKind.ToolsMissing.
         if (!await tools.EnsureAsync())
             throw new PlaybackException(
                 "The download tools (yt-dlp and ffmpeg) couldn't be fetched. " +
@@ -176,19 +175,19 @@ public sealed class EnginePlayerEpisodes : IPlayerEpisodes {
         // "1,200".
         string n = episode.ToString(System.Globalization.CultureInfo.InvariantCulture);
         return ToolErrors.KindOf(engineText) switch {
-            ToolErrorKind.Tools =>
+            ToolErrorKind.ToolsMissing =>
                 "The download tools (yt-dlp and ffmpeg) couldn't be fetched. " +
                 "Check your connection, then try again.",
-            ToolErrorKind.Login =>
+            ToolErrorKind.SignIn =>
                 $"TikTok wants you to log in again to watch episode {n}. " +
                 "Log in from Account, then try again.",
-            ToolErrorKind.Unavailable =>
+            ToolErrorKind.NotAvailable =>
                 $"Episode {n} isn't available on TikTok right now.",
-            ToolErrorKind.Busy =>
+            ToolErrorKind.RateLimited =>
                 "TikTok is busy right now. Try again in a few minutes.",
             ToolErrorKind.Network =>
                 "Couldn't reach TikTok. Check your connection, then try again.",
-            ToolErrorKind.DiskFull =>
+            ToolErrorKind.Disk =>
                 $"Couldn't save episode {n} for the player. " +
                 "Check the free space on your PC, then try again.",
             _ => "Couldn't get episode " + n + " ready." +

@@ -103,7 +103,7 @@ public sealed class EpisodeLists
                 // which is the promise GetAsync makes.
                 drama = await _resolver.ResolveAsync(dramaId, null, CancellationToken.None);
             }
-            catch (Exception e) when (e is HttpRequestException or JsonException or InvalidOperationException or TaskCanceledException)
+            catch (Exception e) when (e is HttpRequestException or JsonException or InvalidOperationException or TaskCanceledException or TikTokPageStoppedException)
             {
                 _log?.Invoke($"Episode list for {dramaId} failed ({e.GetType().Name}): {e.Message}");
                 throw new CatalogException("Couldn't load the episode list. Check your connection, then try again.", e);

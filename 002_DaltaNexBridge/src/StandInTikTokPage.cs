@@ -25,10 +25,10 @@ public sealed class StandInTikTokPage : ITikTokPage {
         CancellationToken ct = default, bool anonymous = false) => Task.FromResult<string?>(string.Empty);
 
     /// <summary>
-    /// The URL comes back unchanged with no video id, so callers see it as unresolved.
+    /// The URL comes back unchanged, with no redirect it came from.
     /// </summary>
-    public Task<(string? VideoId, string ResolvedUrl)> NavResolveVideoAsync(string url,
-        CancellationToken ct = default) => Task.FromResult<(string?, string)>((null, url));
+    public Task<(string CanonicalUrl, string? RedirectedFrom)> NavResolveVideoAsync(string url,
+        CancellationToken ct = default) => Task.FromResult<(string, string?)>((url, null));
 
     public Task<string?> VideoToDramaIdAsync(string videoId, string fullUrl,
         CancellationToken ct = default) => Task.FromResult<string?>(null);
