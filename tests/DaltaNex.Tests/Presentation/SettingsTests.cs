@@ -102,7 +102,8 @@ public sealed class SettingsTests : IDisposable
 
     [Theory]
     [InlineData(0, 0, 1, 1)] // below the steps: the smallest
-    [InlineData(9, 5, 4, 4)] // above the drama steps: the largest; between episode steps: the one below
+    [InlineData(9, 1, 4, 1)] // above the drama steps: the largest
+    [InlineData(1, 5, 1, 4)] // between episode steps: the one below
     [InlineData(3, 8, 3, 4)] // over 16 at once: episodes step down till it fits
     [InlineData(2, 8, 2, 8)] // exactly 16 at once is allowed
     public void Normalized_keeps_downloads_at_once_on_the_steps_and_within_the_total(

@@ -8,7 +8,7 @@ public sealed class SupportAndUpdatesTests
 {
     [Theory]
     [InlineData("key TSD-4KQ7M-PZ2RX-9WLT3-H6DNA-E7MQC ok", null, "key TSD-•••••-•••••-7MQC ok")]
-    [InlineData("saved to /home/mei/Videos/a.mp4", "/home/mei/", "saved to %USERPROFILE%/Videos/a.mp4")]
+    [InlineData(@"saved to D:\Data\Mei\a.mp4", @"D:\Data\mei\", @"saved to %USERPROFILE%\a.mp4")]
     [InlineData("saved to D:/Data/Mei/a.mp4", @"D:\Data\mei", "saved to %USERPROFILE%/a.mp4")]
     [InlineData(@"read C:\Users\Bob\AppData and C:\Users\Public\x", null, @"read %USERPROFILE%\AppData and C:\Users\Public\x")]
     [InlineData("GET https://cdn.example/v.mp4?sig=abc&x=1 failed", null, "GET https://cdn.example/v.mp4?<redacted> failed")]
