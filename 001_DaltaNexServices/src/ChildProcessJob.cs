@@ -12,6 +12,9 @@ public static class ChildProcessJob
     /// stopped, not failed.</summary>
     public static bool Ending { get; private set; }
 
+    /// <summary>A new lifetime: tools started from now on run.</summary>
+    public static void Begin() { lock (Children) Ending = false; }
+
     /// <summary>Starts the process and keeps it until it exits. One started while ending is ended at once.</summary>
     public static void Start(Process p)
     {

@@ -10,6 +10,7 @@ public static class EngineLifetime
     /// folders of processes no longer running, so a concurrent instance keeps its files.</summary>
     public static void Starting()
     {
+        ChildProcessJob.Begin();
         CookieStore.SweepRunFiles(false);
         MediaTools.SweepToolTemp();
     }

@@ -147,6 +147,9 @@ public sealed class EngineHost
 
     public IPlayerEpisodes Episodes { get; }
 
+    /// <summary>The download engine the adapters share, for the library repair.</summary>
+    public DownloadEngine Engine => _engine;
+
     /// <summary>
     /// May this drama's episode play — the same check the download gate makes.
     /// </summary>
