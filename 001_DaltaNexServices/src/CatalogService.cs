@@ -296,7 +296,7 @@ public sealed class CatalogService
     }
 
     /// <summary>Only JPEG and PNG URLs are picked, judged by the extension before the query string.</summary>
-    static bool IsWpfDecodable(string url)
+    internal static bool IsWpfDecodable(string url)
     {
         // Only the query string is cut off; a URL with a #fragment after the extension fails the
         // check.
@@ -399,14 +399,14 @@ public sealed class CatalogService
         }
     }
 
-    static string? ReadString(JsonElement o, string prop)
+    internal static string? ReadString(JsonElement o, string prop)
     {
         if (!o.TryGetProperty(prop, out var v)) return null;
         // Numbers come back as their raw JSON text, so an id sent as 7 reads as "7"; null,
         // booleans and objects read as null.
         return v.ValueKind switch { JsonValueKind.String => v.GetString(), JsonValueKind.Number => v.GetRawText(), _ => null };
     }
-    static long ReadLong(JsonElement o, string prop)
+    internal static long ReadLong(JsonElement o, string prop)
     {
         if (!o.TryGetProperty(prop, out var v)) return 0;
         return v.ValueKind switch

@@ -13,15 +13,11 @@ public static class SearchService
     /// </summary>
     public static string? PickCover(JsonElement drama)
     {
-        if (drama.ValueKind != JsonValueKind.Object || !drama.TryGetProperty("zoomCover", out var cover)
-            || cover.ValueKind != JsonValueKind.Object)
+        if (!drama.TryGetProperty("zoomCover", out var cover) || cover.ValueKind != JsonValueKind.Object)
             return null;
         foreach (var key in new[] { "960", "720", "480", "240" })
             if (cover.TryGetProperty(key, out var url) && url.ValueKind == JsonValueKind.String
-                && url.GetString() is { Length: > 0 } s
-                && s.Split('?')[0] is var path
-                && (path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
-                    || path.EndsWith(".png", StringComparison.OrdinalIgnoreCase)))
+                && url.GetString() is { Length: > 0 } s && CatalogService.IsWpfDecodable(s))
                 return s;
         return null;
     }

@@ -13,14 +13,15 @@ public static class TikTokUrls
         (Environment.GetEnvironmentVariable("TSD_TIKTOK_BASE") is { Length: > 0 } set ? set : "https://www.tiktok.com").TrimEnd('/');
 
     /// <summary>
-    /// The host of <paramref name="url"/> when it is TikTok's (the base's host and port, or
-    /// tiktok.com and its subdomains); null when it is not a TikTok URL.
+    /// The host of <paramref name="url"/> when it is TikTok's own (tiktok.com and its subdomains);
+    /// null otherwise. The settable base is not TikTok's: the licence's clock trusts only these.
     /// </summary>
     public static string? Check(Uri url)
     {
         ArgumentNullException.ThrowIfNull(url);
-        var home = new Uri(Base);
-        return (url.Host == home.Host && url.Port == home.Port)
-            || url.Host == "tiktok.com" || url.Host.EndsWith(".tiktok.com", StringComparison.Ordinal) ? url.Host : null;
+        return url.Host == "tiktok.com" || url.Host.EndsWith(".tiktok.com", StringComparison.Ordinal) ? url.Host : null;
     }
+
+    /// <summary>Whether <paramref name="url"/> is on TikTok: TikTok's own hosts, or the base's host and port.</summary>
+    public static bool IsTikTok(Uri url) => Check(url) is not null || url.Authority == new Uri(Base).Authority;
 }

@@ -66,8 +66,6 @@ public static class ToolBootstrapper
     {
         // A current folder build already exists, so there is nothing to do.
         if (ToolLocator.HasCurrentFolderBuild) return;
-        // The folder build is a Windows one; elsewhere the system's yt-dlp is used.
-        if (!OperatingSystem.IsWindows()) return;
         var fetched = Path.Combine(ToolLocator.ToolsDir, "yt-dlp-folder.fetched");
         // A throttle marker. Within 20 hours of the last successful swap, nothing is downloaded,
         // even if the folder later went missing.

@@ -41,7 +41,7 @@ public sealed partial class LinkResolver
         var failed = 0;
         string? otherHost = null;
         var text = line.Trim();
-        if (BareId().IsMatch(text))
+        if (DownloadJob.IsValidId(text))
         {
             if (await DramaAsync(text, ct) is { } drama) dramas.Add(drama);
             else if (!await AddVideoAsync(text, $"{TikTokUrls.Base}/@_/video/{text}", dramas, videos, ct)) failed++;
@@ -55,7 +55,7 @@ public sealed partial class LinkResolver
             var address = link.Value.TrimEnd('.', ',', ';', ')', '!', '?', '"', '\'');
             if (!address.Contains("://", StringComparison.Ordinal)) address = "https://" + address;
             if (!Uri.TryCreate(address, UriKind.Absolute, out var uri)) { failed++; continue; }
-            if (TikTokUrls.Check(uri) is null)
+            if (!TikTokUrls.IsTikTok(uri))
             {
                 notTikTok++;
                 otherHost ??= uri.Host;
@@ -111,7 +111,7 @@ public sealed partial class LinkResolver
     /// <summary>The video in a video page's rehydration data; null when the page holds none.</summary>
     private static TikTokVideo? VideoOf(string html, string videoId)
     {
-        var data = Rehydration().Match(html ?? "");
+        var data = Rehydration().Match(html);
         if (!data.Success) return null;
         using var doc = JsonDocument.Parse(data.Groups[1].Value);
         if (!doc.RootElement.TryGetProperty("__DEFAULT_SCOPE__", out var scope)
@@ -120,7 +120,7 @@ public sealed partial class LinkResolver
             || item.ValueKind != JsonValueKind.Object)
             return null;
         var author = item.TryGetProperty("author", out var a) ? a : default;
-        var handle = author.ValueKind == JsonValueKind.Object ? Text(author, "uniqueId") : author.ValueKind == JsonValueKind.String ? author.GetString() ?? "" : "";
+        var handle = author.ValueKind == JsonValueKind.Object ? Text(author, "uniqueId") : "";
         var name = author.ValueKind == JsonValueKind.Object ? Text(author, "nickname") : "";
         var video = item.TryGetProperty("video", out var v) && v.ValueKind == JsonValueKind.Object ? v : default;
         var stats = item.TryGetProperty("stats", out var s) && s.ValueKind == JsonValueKind.Object ? s : default;
@@ -142,9 +142,6 @@ public sealed partial class LinkResolver
     private static long Number(JsonElement o, string name)
         => long.TryParse(Text(o, name), System.Globalization.NumberStyles.Integer,
             System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : 0;
-
-    [GeneratedRegex(@"^\d{6,25}$")]
-    private static partial Regex BareId();
 
     [GeneratedRegex(@"https?://\S+|\b(?:[\w-]+\.)+[a-z]{2,}/\S*", RegexOptions.IgnoreCase)]
     private static partial Regex Link();
