@@ -112,7 +112,7 @@ public sealed partial class TextWindow
                     break;
                 case "quality":
                     _sheet.ChooseQuality(rest);
-                    if (_sheet.Quality != rest)
+                    if (_sheet.IsOpen && _sheet.Quality != rest)
                         Say($"{rest} isn't offered: {string.Join(", ", _sheet.Rungs.Where(r => r.IsAvailable).Select(r => r.Id))}.");
                     ShowSheet();
                     break;

@@ -156,7 +156,7 @@ public sealed partial class TextWindow
         _plan = new PlanViewModel(_licence, _toasts, log);
         _accountPage = new AccountViewModel(_account, _toasts, _plan, log);
         _playerPlan = new LicencePlayerPlan(_licence, EngineHost.UnlockForPlayerAsync);
-        _updater = UpdateEngine(_appLog) is { } engine
+        _updater = VelopackUpdateEngine.Create(Version, log) is { } engine
             ? new AppUpdater(engine, TimeProvider.System, Version, () => _shell.ActiveDownloads > 0, RequestQuit, log)
             : AppUpdater.Off(Version);
         _updater.Restore(_settings.Current.CheckUpdatesAutomatically, _settings.Current.LastUpdateCheck);
@@ -236,12 +236,6 @@ public sealed partial class TextWindow
         _ = _library.ActivateAsync();
         _updater.Start();
     }
-
-    /// <summary>
-    /// The installer's update engine; null while this copy is not installed, which leaves the
-    /// updater off.
-    /// </summary>
-    private static IUpdateEngine? UpdateEngine(AppLog log) => VelopackUpdateEngine.Create(Version, log.Info);
 
     /// <summary>What the updater's restart asks of the window: the same as <c>quit</c>.</summary>
     private void RequestQuit() => _ui.Post(Quit);

@@ -4,8 +4,8 @@
 // bound in as associated data, so a blob only opens with the entropy it was made with.
 namespace System.Security.Cryptography;
 
-/// <summary>Whose key protects the data. Both scopes use the current user's key here.</summary>
-public enum DataProtectionScope { CurrentUser, LocalMachine }
+/// <summary>Whose key protects the data: the current user's, the one scope the callers use.</summary>
+public enum DataProtectionScope { CurrentUser }
 
 public static class ProtectedData
 {

@@ -26,8 +26,7 @@ static class Feed
         {
             XNamespace ns = "http://schemas.microsoft.com/packaging/2010/07/nuspec.xsd";
             new XDocument(new XElement(ns + "package", new XElement(ns + "metadata",
-                new XElement(ns + "id", Id), new XElement(ns + "version", Version),
-                new XElement(ns + "releaseNotes", Notes)))).Save(nuspec);
+                new XElement(ns + "id", Id), new XElement(ns + "version", Version)))).Save(nuspec);
         }
 
         var bytes = File.ReadAllBytes(package);
