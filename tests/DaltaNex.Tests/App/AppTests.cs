@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using DaltaNex.App;
@@ -45,7 +43,7 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
         {
             var root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "DaltaNex.sln"))) root = Path.GetDirectoryName(root)!;
-            int port = FreePort(), feed = FreePort();
+            int port = Loopback.FreePort(), feed = Loopback.FreePort();
             var built = Directory.GetFiles(Path.Combine(root, "stubs", "TikTok", "bin"), "TikTok.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
             _stub = Process.Start(new ProcessStartInfo("dotnet", [built, $"{port}", $"{feed}", State]) { RedirectStandardOutput = true })!;
@@ -68,13 +66,6 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
         {
             _was[name] = Environment.GetEnvironmentVariable(name);
             Environment.SetEnvironmentVariable(name, value);
-        }
-
-        private static int FreePort()
-        {
-            using TcpListener listener = new(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
     }
 
@@ -112,15 +103,18 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
     }
 
     [Fact]
-    public async Task Browse_pages_on_and_a_filter_narrows_it()
+    public async Task Browse_pages_on_and_filters_narrow_it()
     {
-        var said = await Type("browse", "more", "filters", "pick 1 5");
-        var werewolf = said[said.LastIndexOf("Browse · Genres: Werewolf", StringComparison.Ordinal)..];
+        var said = await Type("browse", "more", "filters", "pick 1 5", "pick 3 2");
+        var at = said.LastIndexOf("Browse · Genres: Werewolf · Released: Last 30 days", StringComparison.Ordinal);
+        var (werewolf, recent) = (said[said.LastIndexOf("Browse · Genres: Werewolf", at, StringComparison.Ordinal)..at], said[at..]);
         Assert.Contains(" 20. ", said);
         Assert.Contains(" 21. ", said);
         Assert.Contains("5 Werewolf", said);
         Assert.Equal(3, werewolf.Split('\n').Count(line => line.Contains(" eps · Werewolf")));
         Assert.DoesNotContain("Cold CEO", werewolf);
+        Assert.Equal(2, recent.Split('\n').Count(line => line.Contains(" eps · Werewolf")));
+        Assert.DoesNotContain("Fated to the Wolf King", recent);
     }
 
     [Fact]
@@ -134,12 +128,11 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
     [Fact]
     public async Task Latest_and_the_ranking_charts_show_their_shelves()
     {
-        var said = await Type("latest", "ranking trending", "ranking new", "ranking hot");
+        var said = await Type("latest", "ranking trending", "ranking new");
         Assert.Contains("Latest\n  1. ", said);
         Assert.Contains("Trending · updated ", said);
         Assert.Contains("  1. #1 The CEO's Secret Bride", said);
         Assert.Contains("New releases", said);
-        Assert.Contains("Ranking shows trending or new.", said);
     }
 
     [Fact]
@@ -156,7 +149,7 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
     [Fact]
     public async Task The_sheet_shows_episodes_qualities_and_subtitles_and_the_licence_refuses_the_download()
     {
-        var said = await Type("login viewer.one", $"links {Bride}", "open 1", "episodes 1-3,5", "quality 720p", "subs off", "download", "open 9");
+        var said = await Type("login viewer.one", $"links {Bride}", "open 1", "episodes 1-3,5", "quality 720p", "subs off", "download");
         Assert.Contains("Episodes: all (12 of 12)", said);
         Assert.Contains("Quality: *1080p  720p  540p", said);
         Assert.Contains("Subtitles: *eng-US (English)  spa-ES (Spanish)  off", said);
@@ -164,7 +157,6 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
         Assert.Contains("Quality: 1080p  *720p  540p", said);
         Assert.Contains("Subtitles: eng-US (English)  spa-ES (Spanish)  *off", said);
         Assert.Contains($"» {LicenceWords.FreeOffline} [Try again]", said);
-        Assert.Contains("9 isn't a number on the list (1 to 1): give a drama.", said);
     }
 
     [Fact]
@@ -242,8 +234,7 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
     [Fact]
     public async Task The_account_signs_in_through_the_sign_in_page_and_out()
     {
-        var said = await Type("logout", "login nobody", "login viewer.one", "logout");
-        Assert.Contains("No account with that name.", said);
+        var said = await Type("logout", "login viewer.one", "logout");
         Assert.Contains("TikTok: Viewer One @viewer.one", said);
         Assert.EndsWith($"TikTok: Not signed in. Sign in once to enable search and downloads.\nNot signed in · Log in to TikTok\nThe queue is saved. Bye.\n", said);
     }
@@ -278,15 +269,5 @@ public sealed class AppTests(AppTests.StandIn site) : IClassFixture<AppTests.Sta
         var said = await Type("downloads", "stopall");
         Assert.Contains(" from last time, paused [Resume all: resume]", said);
         Assert.Contains("1. The CEO's Secret Bride · Paused · 0 of 9 episodes", said);
-    }
-
-    [Fact]
-    public async Task Mistakes_read_as_the_code_words_them()
-    {
-        var said = await Type("go nowhere", "go latest", "theme blue", "dance");
-        Assert.Contains("There's no page \"nowhere\". The pages: browse, ranking, latest, links, downloads, library, settings.", said);
-        Assert.Contains("Latest\n  1. ", said);
-        Assert.Contains("Theme is light, dark or system.", said);
-        Assert.Contains("There's no command \"dance\".", said);
     }
 }

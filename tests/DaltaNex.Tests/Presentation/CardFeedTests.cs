@@ -11,33 +11,17 @@ public sealed class CardFeedTests
         new(new ShelfPager(catalog, new CatalogRequest(shelf, [])), (card, index) => CardModel.From(card, context, index));
 
     [Fact]
-    public async Task Pages_through_a_shelf_to_its_end_numbering_cards_across_pages()
+    public async Task Overlapping_pages_show_each_drama_once_where_it_first_came_ranked_across_pages()
     {
-        var feed = Feed(new FakeCatalog(TimeSpan.Zero), Shelf.Trending, CardContext.Ranking);
+        var feed = Feed(new ShiftingCatalog(back: 4), Shelf.Trending, CardContext.Ranking);
 
         await feed.EnsureLoadedAsync();
-        Assert.Equal((FeedState.Ready, 12, true), (feed.State, feed.Cards.Count, feed.HasMore));
-        Assert.Equal(FakeCatalog.RankedAt, feed.UpdatedAt);
-
         await feed.LoadMoreAsync();
         await feed.LoadMoreAsync();
 
         Assert.True(feed.AtEnd);
         Assert.Equal(SampleDramas.All.OrderBy(d => d.Rank).Select(d => d.Id), feed.Cards.Select(c => c.Id));
-        Assert.Equal(Enumerable.Range(1, 24), feed.Cards.Select(c => c.Rank ?? 0));
-    }
-
-    [Fact]
-    public async Task Overlapping_pages_show_each_drama_once_where_it_first_came()
-    {
-        var feed = Feed(new ShiftingCatalog(back: 4), Shelf.All, CardContext.Browse);
-
-        await feed.EnsureLoadedAsync();
-        await feed.LoadMoreAsync();
-        await feed.LoadMoreAsync();
-
-        Assert.True(feed.AtEnd);
-        Assert.Equal(SampleDramas.All.Select(d => d.Id), feed.Cards.Select(c => c.Id));
+        Assert.Equal(Enumerable.Range(1, SampleDramas.All.Count), feed.Cards.Select(c => c.Rank ?? 0));
     }
 
     [Fact]

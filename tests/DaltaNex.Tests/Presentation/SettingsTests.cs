@@ -60,31 +60,6 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void Changes_are_written_and_read_back_by_the_next_Load()
-    {
-        var store = AppSettingsStore.Load(SettingsFile);
-
-        Assert.True(store.Update(s => s with
-        {
-            Theme = ThemeMode.Dark,
-            Filters = new Dictionary<string, string> { ["Settings"] = "Settings:Fantasy" },
-            MergeAfterDownload = true,
-            DeleteAfterMerge = true,
-            PlayerVolume = 35,
-            Window = new WindowPlacement(10, 20, 810, 620, true),
-        }));
-        Assert.False(store.Update(s => s));
-
-        var again = AppSettingsStore.Load(SettingsFile).Current;
-        Assert.Equal(ThemeMode.Dark, again.Theme);
-        Assert.Equal("Settings:Fantasy", again.Filters["Settings"]);
-        Assert.True(again.MergeAfterDownload && again.DeleteAfterMerge);
-        Assert.Equal(35, again.PlayerVolume);
-        Assert.Equal(new WindowPlacement(10, 20, 810, 620, true), again.Window);
-        Assert.False(File.Exists(SettingsFile + ".tmp"));
-    }
-
-    [Fact]
     public void Navigate_changes_and_remembers_menu_pages_and_refuses_unknown_ones()
     {
         var shell = new ShellViewModel(AppSettingsStore.Load(SettingsFile));

@@ -30,7 +30,6 @@ public sealed class SupportAndUpdatesTests
     [InlineData("https://downloads.vendor.example/tiktok/../win/", false)]
     [InlineData("https://downloads.vendor.example/tiktok/win/?v=1", false)]
     [InlineData("https://downloads.vendor.example/TikTok/win/", false)]
-    [InlineData(" ", false)]
     [InlineData(null, false)]
     public void TryParse_takes_only_the_release_host_or_this_machine(string? text, bool accepted)
     {

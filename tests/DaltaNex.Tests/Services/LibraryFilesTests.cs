@@ -1,17 +1,9 @@
-using System.Runtime.CompilerServices;
 using DaltaNex.Models;
 using DaltaNex.Services;
 
 namespace DaltaNex.Tests;
 
-/// <summary>Keeps the data folder (queue files, previews) of a test run out of the user's own.</summary>
-internal static class TestDataFolder
-{
-    [ModuleInitializer]
-    internal static void Use() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("daltanex-data-").FullName);
-}
-
+[Collection(EngineHostCollection.Name)]   // the saved queue is the program's, as the App tests' quit saves it
 public sealed class LibraryFilesTests : IDisposable
 {
     private const string DramaId = "7312345678901234567";

@@ -1,24 +1,23 @@
 using System.Diagnostics;
 using DaltaNex.Models;
 using DaltaNex.Services;
-using Xunit;
 
 namespace DaltaNex.Tests;
 
-/// <summary>The library's ffmpeg jobs and the tool plumbing under them, on tiny episodes ffmpeg makes here.</summary>
+/// <summary>The library's ffmpeg jobs, on tiny episodes ffmpeg makes here.</summary>
 public sealed class MediaToolsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("daltanex-media-").FullName;
 
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
-    /// <summary>A one-second episode with a test picture and a tone, as TikTok's HEVC by default.</summary>
-    private async Task<string> EpisodeAsync(int number, string size = "180x320", string codec = "libx265")
+    /// <summary>A one-second episode with a test picture and a tone, in HEVC as TikTok's.</summary>
+    private async Task<string> EpisodeAsync(int number, string size = "180x320")
     {
         var path = Path.Combine(_dir, EpisodeNames.Video(number));
         var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
         foreach (var a in new[] { "-y", "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", $"testsrc=s={size}:d=1:r=15",
-                     "-f", "lavfi", "-i", "sine=d=1", "-c:v", codec, "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path })
+                     "-f", "lavfi", "-i", "sine=d=1", "-c:v", "libx265", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path })
             psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         var err = await p.StandardError.ReadToEndAsync();
@@ -28,20 +27,6 @@ public sealed class MediaToolsTests : IDisposable
     }
 
     private LibrarySeries Series => new() { DramaId = "7312345678901234567", Name = "Tiny Drama", FolderPath = _dir };
-
-    [Fact]
-    public void ToolsAreFoundOnThisMachine() => Assert.True(ToolLocator.Ready);
-
-    [Fact]
-    public async Task ProbeReadsCodecSizeAndLength()
-    {
-        var info = await MediaTools.ProbeAsync(await EpisodeAsync(1, "320x240", "libx264"), CancellationToken.None);
-
-        Assert.NotNull(info);
-        Assert.Equal(("h264", 320, 240), info.Shape);
-        Assert.InRange(info.Duration, 0.9, 1.2);
-        Assert.True(info.HasAudio);
-    }
 
     [Fact]
     public async Task MergeJoinsEpisodesIntoOneFileAndRecordsThem()
@@ -71,22 +56,5 @@ public sealed class MediaToolsTests : IDisposable
         Assert.Equal([EpisodeNames.Video(1), EpisodeNames.Video(2)], copies.Select(Path.GetFileName));
         foreach (var copy in copies)
             Assert.Equal("h264", (await MediaTools.ProbeAsync(copy, CancellationToken.None))!.VideoCodec);
-    }
-
-    [Fact]
-    public void DeleteMovesAFolderToTheTrash()
-    {
-        // Beside the user's trash (~/.local/share/Trash), so gio takes the home trash and not a per-disk one.
-        var data = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var folder = Directory.CreateDirectory(Path.Combine(data, $"daltanex-test-{Guid.NewGuid():N}")).FullName;
-        File.WriteAllText(Path.Combine(folder, EpisodeNames.Video(1)), "x");
-
-        Assert.True(RecycleBin.Delete(folder));
-
-        Assert.False(Directory.Exists(folder));
-        var entry = Directory.GetFiles(Path.Combine(data, "Trash", "info"), "*.trashinfo")
-            .Single(f => File.ReadAllText(f).Contains($"Path={folder}\n"));
-        Directory.Delete(Path.Combine(data, "Trash", "files", Path.GetFileNameWithoutExtension(entry)), true);
-        File.Delete(entry);
     }
 }

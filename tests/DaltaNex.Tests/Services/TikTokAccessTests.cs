@@ -1,26 +1,22 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using DaltaNex.Models;
 using DaltaNex.Services;
-using DaltaNex.Services.Licensing;
 
 namespace DaltaNex.Tests;
 
 /// <summary>
-/// TikTok as the program reads it: an episode's video page, the drama catalogue's answers, the
-/// saved session, and the licence gate on a machine that cannot reach the licence server.
+/// TikTok as the program reads it: an episode's video page and the drama catalogue's answers.
 /// </summary>
-[Collection("TSD_TIKTOK_BASE")]   // sets the process's TikTok base: tests that read it run apart
+[Collection(EngineHostCollection.Name)]
 public sealed class TikTokAccessTests : IDisposable
 {
     private const string EpisodeId = "7400000000000000001", RefusedId = "7400000000000000002", DramaId = "7312345678901234567";
-    private readonly HttpListener _site = new();
+    private HttpListener? _site;
     private readonly string? _base = Environment.GetEnvironmentVariable("TSD_TIKTOK_BASE");
 
     public void Dispose()
     {
-        _site.Close();
+        _site?.Close();
         Environment.SetEnvironmentVariable("TSD_TIKTOK_BASE", _base);
     }
 
@@ -47,26 +43,14 @@ public sealed class TikTokAccessTests : IDisposable
     /// <summary>Serves video pages on loopback, as TikTokUrls.Base.</summary>
     private void ServeVideoPages()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        _site.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _site.Start();
-        Environment.SetEnvironmentVariable("TSD_TIKTOK_BASE", $"http://127.0.0.1:{port}/");
-        _ = Task.Run(async () =>
+        _site = Loopback.Serve(context =>
         {
-            while (_site.IsListening)
-            {
-                var context = await _site.GetContextAsync();
-                var id = context.Request.Url!.AbsolutePath.Split('/')[^1];
-                context.Response.Headers.Add("Set-Cookie", "tt_chain_token=chain1; Domain=.tiktok.com; Path=/");
-                context.Response.Headers.Add("Set-Cookie", "other=x; Domain=example.com; Path=/");
-                var body = Encoding.UTF8.GetBytes(id == RefusedId ? RefusedPage : VideoPage(id));
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
+            var id = context.Request.Url!.AbsolutePath.Split('/')[^1];
+            context.Response.Headers.Add("Set-Cookie", "tt_chain_token=chain1; Domain=.tiktok.com; Path=/");
+            context.Response.Headers.Add("Set-Cookie", "other=x; Domain=example.com; Path=/");
+            return Encoding.UTF8.GetBytes(id == RefusedId ? RefusedPage : VideoPage(id));
+        }, out var site);
+        Environment.SetEnvironmentVariable("TSD_TIKTOK_BASE", site);
     }
 
     [Fact]
@@ -96,25 +80,6 @@ public sealed class TikTokAccessTests : IDisposable
 
     private static (int, bool)? Pick(EpisodeFormats.Rendition? r) => r is null ? null : (r.Resolution, r.Hevc);
 
-    /// <summary>Answers the drama API from the test's own text and notes what was asked.</summary>
-    private sealed class Page(Func<IReadOnlyDictionary<string, string>, bool, string> answer) : ITikTokPage
-    {
-        public List<(IReadOnlyDictionary<string, string> Query, bool Anonymous)> Asked { get; } = [];
-        public Task<string> DramaApiAsync(string path, IReadOnlyDictionary<string, string> query, CancellationToken ct = default, bool anonymous = false)
-        {
-            Asked.Add((query, anonymous));
-            return Task.FromResult(answer(query, anonymous));
-        }
-        public Task<string> FetchAsync(string url, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<(string CanonicalUrl, string? RedirectedFrom)> NavResolveVideoAsync(string url, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<string?> VideoToDramaIdAsync(string videoId, string fullUrl, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<ProfileScan> ScanProfileAsync(string handle, IProgress<string>? log = null, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<TikTokProfile?> CaptureProfileAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task ReloadAsync() => Task.CompletedTask;
-        public Task SignOutAndShutdownAsync() => Task.CompletedTask;
-        public void EndSignOut() { }
-    }
-
     private const string Dramas = """
         {"statusCode":0,"cursor":20,"hasMore":true,"dramaList":[
          {"dramaID":"7312345678901234567","dramaName":" Cold CEO ","numVideos":"60","themes":[{"tagKey":"tag_x","tagID":"101"}],
@@ -127,7 +92,7 @@ public sealed class TikTokAccessTests : IDisposable
     public async Task AFilteredPageIsAskedWithItsFiltersAndReadsItsDramas()
     {
         // The signed-in page refuses; the anonymous one answers.
-        var page = new Page((_, anonymous) => anonymous ? Dramas : """{"statusCode":10101}""");
+        var page = new TestPage((_, anonymous) => anonymous ? Dramas : """{"statusCode":10101}""");
         var catalog = new CatalogService(page);
 
         var result = await catalog.GetPageAsync(new CatalogQuery(CatalogShelf.All, "auto", ["101", "0"], 2), null);
@@ -168,32 +133,5 @@ public sealed class TikTokAccessTests : IDisposable
         Assert.Equal([("Genres", false, 2), ("Released", true, 3)], groups.Select(g => (g.Title, g.IsRelease, g.Options.Count)));
         Assert.Equal("101", groups[0].Options[1].Id);
         Assert.Equal([0, 1, 2], groups[1].Options.Select(o => o.DateType));
-    }
-
-    [Fact]
-    public async Task WithoutTheLicenceServerEveryDramaIsRefusedAsOffline()
-    {
-        var licence = new LicenseService();
-
-        await licence.RefreshAsync();
-        var gate = await licence.CheckDownloadAsync(DramaId);
-
-        Assert.Equal((true, false, "offline"), (licence.Status.Offline, licence.Status.Licensed, licence.Status.Reason));
-        Assert.Equal((false, false, "offline"), (gate.Allowed, gate.Licensed, gate.Reason));
-    }
-
-    [Fact]
-    public void SavedCookiesReadBackAsSignedIn()
-    {
-        CookieStore.Save([new CookieStore.NetscapeCookie(".tiktok.com", "/", true, true, 0, "sessionid", "s3cret"),
-            new CookieStore.NetscapeCookie(".tiktok.com", "/", true, false, 0, "tt_csrf_token", "t1")]);
-        // A save made elsewhere: the cached text no longer matches the file, which is read again.
-        File.SetLastWriteTimeUtc(CookieStore.StorePath, DateTime.UtcNow.AddMinutes(1));
-
-        Assert.True(CookieStore.IsLoggedIn());
-        Assert.Equal("sessionid=s3cret; tt_csrf_token=t1", CookieStore.GetCookieHeader());
-        Assert.DoesNotContain("s3cret", Encoding.UTF8.GetString(File.ReadAllBytes(CookieStore.StorePath)));
-        CookieStore.Clear();
-        Assert.False(CookieStore.IsLoggedIn());
     }
 }

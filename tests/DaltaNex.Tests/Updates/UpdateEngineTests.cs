@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DaltaNex.App;
@@ -15,19 +14,18 @@ namespace DaltaNex.Tests;
 public sealed class UpdateEngineTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("daltanex-updates-").FullName;
-    private readonly HttpListener _http = new();
+    private readonly HttpListener _http;
     private readonly string _feed;
 
+    /// <summary>The feed folder's files, served on loopback.</summary>
     public UpdateEngineTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _feed = $"http://localhost:{port}/tiktok/win/";
-        _http.Prefixes.Add($"http://localhost:{port}/");
-        _http.Start();
-        _ = ServeAsync();
+        _http = Loopback.Serve(context =>
+        {
+            var path = Path.Combine(_dir, "feed", Path.GetFileName(context.Request.Url!.AbsolutePath));
+            return File.Exists(path) ? File.ReadAllBytes(path) : null;
+        }, out var site);
+        _feed = site + "tiktok/win/";
     }
 
     [Fact]
@@ -120,21 +118,5 @@ public sealed class UpdateEngineTests : IDisposable
             Size = bytes.Length, NotesMarkdown = notes,
         };
         File.WriteAllText(Path.Combine(feed, "releases.win.json"), JsonSerializer.Serialize(new { Assets = new[] { asset } }));
-    }
-
-    private async Task ServeAsync()
-    {
-        while (_http.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _http.GetContextAsync(); }
-            catch (Exception) { return; }
-            var path = Path.Combine(_dir, "feed", Path.GetFileName(context.Request.Url!.AbsolutePath));
-            if (File.Exists(path))
-                await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(path));
-            else
-                context.Response.StatusCode = 404;
-            context.Response.Close();
-        }
     }
 }
