@@ -330,11 +330,14 @@ public sealed class DownloadEngine
         job.StatusText = "Canceled";
     }
 
+    // Jobs taken out of the list leave their group too; a group left empty goes.
     void PruneGroups()
     {
         for (int i = Groups.Count - 1; i >= 0; i--)
-            if (Groups[i].Jobs.All(j => !Jobs.Contains(j)))
-                Groups.RemoveAt(i);
+        {
+            Groups[i].Jobs.RemoveAll(j => !Jobs.Contains(j));
+            if (Groups[i].Jobs.Count == 0) Groups.RemoveAt(i);
+        }
     }
 
     internal static void CleanUp(string run)

@@ -49,6 +49,13 @@ public sealed class LibraryFilesTests : IDisposable
         var v = Assert.Single(engine.Jobs, j => j.Kind == JobKind.Video);
         Assert.Equal((true, "6812345678", "@maker", 2, "7400000000000000001", "a caption", "maker", "hevc", 5),
             (v.FromProfile, v.DramaId, v.DramaName, v.Number, v.EpisodeId, v.Desc, v.Author, v.Codec, v.DramaNumVideos));
+
+        // Taking the paused ones out leaves the drama's queued episode, alone in its group.
+        var queued = new DownloadJob { DramaId = DramaId, DramaName = "Love at Dawn", Number = 5, EpisodeId = "7312345678901234572" };
+        engine.RestorePaused(queued);
+        queued.Status = DownloadStatus.Queued;
+        engine.RemovePaused();
+        Assert.Equal([queued], Assert.Single(engine.Groups).Jobs);
     }
 
     [Fact]
