@@ -254,9 +254,9 @@ public sealed class BrowseViewModel : ObservableObject
 
     private void ApplyQuery(string query, bool onPause = false)
     {
-        // Applying the same query again does nothing, so the feed on screen isn't replaced and
-        // keeps its scroll.
-        if (query == Query) return;
+        // Applying the same query again only drops a refused one, so the feed on screen isn't
+        // replaced and keeps its scroll.
+        if (query == Query) { _refused = null; return; }
         // A search needs the gate's leave; a refused one clears any search on screen and is
         // kept to run once the gate allows it.
         if (query.Length > 0 && !LinkText.LooksLikeLink(query) && !_gate.Allows())
@@ -360,6 +360,8 @@ public sealed class BrowseViewModel : ObservableObject
         try
         {
             var groups = await _service.GetFiltersAsync();
+            // An empty list is no answer: the rows shown and the remembered choices stay.
+            if (groups.Count == 0) return;
             // An empty list from the service isn't saved, so the last good rows stay for the next
             // launch.
             if (_saved is not null && groups.Count > 0) _ = _saved.SaveRowsAsync(SavedRowsName, groups);
@@ -383,6 +385,9 @@ public sealed class BrowseViewModel : ObservableObject
         catch (Exception ex) when (ex is not OutOfMemoryException) // A dead catalogue shouldn't keep a rerun from trying the list again.
         {
             _log?.Invoke("Browse's filters couldn't load: " + ex.Message);
+            // A load that failed at once would be stored by ActivateAsync after this; waiting a
+            // turn lets the clearing come last.
+            await Task.Yield();
             _loadingFilters = null;
         }
     }

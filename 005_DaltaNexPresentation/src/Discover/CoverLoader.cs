@@ -36,6 +36,11 @@ namespace DaltaNex.Presentation.Discover {
             // as they are.
             if (_covers.TryGetValue(url, out var known)) {
                 if (!known.IsCompletedSuccessfully || known.Result is { } made && File.Exists(made)) {
+                    // A caller sharing a request still waiting keeps it wanted until its own token
+                    // is cancelled too.
+                    lock (_lock) {
+                        _waiting.Find(ask => ask.Result.Task == known)?.Unwanted.Add(cancellationToken);
+                    }
                     return known;
                 }
                 // The key-value overload removes only this exact entry, leaving one another caller
@@ -45,9 +50,10 @@ namespace DaltaNex.Presentation.Discover {
 
             var job = new Ask(url, cancellationToken);
             var task = job.Result.Task;
-            // Another caller won the race, so its task is returned and this job is never queued.
+            // Another caller won the race, so its task is shared and this job is never queued; one
+            // that left the cache meanwhile is asked for again.
             if (!_covers.TryAdd(url, task)) {
-                return _covers.GetValueOrDefault(url) ?? task;
+                return GetAsync(url, cancellationToken);
             }
             // Failed or empty loads leave the cache, so the next request tries again.
             task.ContinueWith(done => {
@@ -71,9 +77,9 @@ namespace DaltaNex.Presentation.Discover {
                         // screen, starts first.
                         var chosen = _waiting[^1];
                         _waiting.RemoveAt(_waiting.Count - 1);
-                        // A cancelled request completes with null without using a slot; a running
-                        // download is not cancelled.
-                        if (chosen.Unwanted.IsCancellationRequested) {
+                        // A request every caller cancelled completes with null without using a
+                        // slot; a running download is not cancelled.
+                        if (chosen.Unwanted.TrueForAll(token => token.IsCancellationRequested)) {
                             chosen.Result.TrySetResult(null);
                             continue;
                         }
@@ -115,7 +121,8 @@ namespace DaltaNex.Presentation.Discover {
 
         sealed class Ask(string url, CancellationToken unwanted) {
             public string Url { get; } = url;
-            public CancellationToken Unwanted { get; } = unwanted;
+            /// <summary>One token per caller sharing the request.</summary>
+            public List<CancellationToken> Unwanted { get; } = [unwanted];
             public TaskCompletionSource<string?> Result { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         }
     }

@@ -188,8 +188,13 @@ public sealed class AppUpdater : ObservableObject, IDisposable
         // Until here CanCheckNow was false for want of _started.
         OnPropertyChanged(nameof(CanCheckNow));
 
+        // A restored check no older than CheckInterval is not repeated; else the launch quiet is
+        // waited out.
         if (ChecksAutomatically)
-            Schedule(_clock.GetUtcNow() + LaunchCheckDelay);
+        {
+            var soonest = _clock.GetUtcNow() + LaunchCheckDelay;
+            Schedule(LastCheck + CheckInterval is { } due && due > soonest ? due : soonest);
+        }
     }
 
     /// <summary>
@@ -216,12 +221,12 @@ public sealed class AppUpdater : ObservableObject, IDisposable
             return;
         }
 
-        // 24h since the last attempt — or, with none to remember, just after the launch quiet —
-        // and never in the past.
+        // 24h since the last attempt, else the restored last check — or, with none to remember,
+        // just after the launch quiet — and never in the past.
         var now = _clock.GetUtcNow();
         // Example: last attempt at 09:00 and now 10:00 gives a due of 09:00 next day; a due
         // already past becomes now plus five seconds.
-        var due = _lastAttempt is { } last ? last + CheckInterval : now + LaunchCheckDelay;
+        var due = (_lastAttempt ?? LastCheck) is { } last ? last + CheckInterval : now + LaunchCheckDelay;
         Schedule(due > now ? due : now + LaunchCheckDelay);
     }
 

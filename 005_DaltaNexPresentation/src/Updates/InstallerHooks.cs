@@ -31,8 +31,8 @@ public static class InstallerHooks
 
     /// <summary>
     /// Should this launch run a startup hook and exit? Yes for a hook call (see
-    /// <see cref="IsHookCall"/>), and yes for any run the updater could have launched —
-    /// an <see cref="UpdateExeName"/> one level up.
+    /// <see cref="IsHookCall"/>) that the updater could have launched — one with an
+    /// <see cref="UpdateExeName"/> one level up.
     /// </summary>
     public static bool ShouldRun(
         IReadOnlyList<string> args,
@@ -43,8 +43,8 @@ public static class InstallerHooks
         ArgumentNullException.ThrowIfNull(appDirectory);
         ArgumentNullException.ThrowIfNull(fileExists);
 
-        if (IsHookCall(args))
-            return true;
+        if (!IsHookCall(args))
+            return false;
 
         // An empty directory would resolve to the current directory, so it is refused before
         // GetFullPath.

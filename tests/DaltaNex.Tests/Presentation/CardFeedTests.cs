@@ -4,7 +4,7 @@ using DaltaNex.Presentation.Discover;
 
 namespace DaltaNex.Tests;
 
-/// <summary>A shelf's infinite scroll: CardFeed over a ShelfPager over the demo catalogue.</summary>
+/// <summary>A shelf's infinite scroll: CardFeed over a ShelfPager over the demo catalogue; the covers its cards load.</summary>
 public sealed class CardFeedTests
 {
     private static CardFeed Feed(ICatalogService catalog, Shelf shelf, CardContext context) =>
@@ -39,12 +39,31 @@ public sealed class CardFeedTests
         Assert.Equal(2, catalog.PagesAsked);
     }
 
+    [Fact]
+    public async Task A_cover_two_cards_share_still_comes_when_the_first_stops_waiting_for_it()
+    {
+        var file = Path.GetTempFileName();
+        var slot = new TaskCompletionSource<string>();
+        var loader = new CoverLoader(new ShiftingCatalog(back: 0) { Covers = url => url.EndsWith("busy.jpeg") ? slot.Task : Task.FromResult(file) }, parallel: 1);
+        _ = loader.GetAsync("https://c.example/busy.jpeg");   // holds the one slot
+        using var scrolledAway = new CancellationTokenSource();
+        _ = loader.GetAsync("https://c.example/a.jpeg", scrolledAway.Token);
+        var second = loader.GetAsync("https://c.example/a.jpeg");
+
+        scrolledAway.Cancel();
+        slot.SetResult(file);
+
+        Assert.Equal(file, await second);
+        File.Delete(file);
+    }
+
     /// <summary>The demo catalogue, its next cursor stepped <paramref name="back"/> dramas, as a shelf that moves while read.</summary>
     private sealed class ShiftingCatalog(int back) : ICatalogService
     {
         private readonly ICatalogService _inner = new FakeCatalog(TimeSpan.Zero);
 
         public int PagesAsked { get; private set; }
+        public Func<string, Task<string>>? Covers { get; init; }
 
         public async Task<CatalogPage> GetPageAsync(CatalogRequest request, string? cursor, CancellationToken cancellationToken = default)
         {
@@ -56,6 +75,6 @@ public sealed class CardFeedTests
         public Task<IReadOnlyList<FilterGroup>> GetFiltersAsync(CancellationToken cancellationToken = default) => _inner.GetFiltersAsync(cancellationToken);
         public Task<IReadOnlyList<DramaCard>> SearchAsync(string query, CancellationToken cancellationToken = default) => _inner.SearchAsync(query, cancellationToken);
         public Task<LinkResults> FindLinksAsync(string text, CancellationToken cancellationToken = default) => _inner.FindLinksAsync(text, cancellationToken);
-        public Task<string> CoverAsync(string url, CancellationToken cancellationToken = default) => _inner.CoverAsync(url, cancellationToken);
+        public Task<string> CoverAsync(string url, CancellationToken cancellationToken = default) => Covers?.Invoke(url) ?? _inner.CoverAsync(url, cancellationToken);
     }
 }

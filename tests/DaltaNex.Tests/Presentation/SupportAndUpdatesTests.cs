@@ -3,7 +3,8 @@ using DaltaNex.Presentation.Updates;
 
 namespace DaltaNex.Tests;
 
-/// <summary>What a shared bug report hides (BugReport.Redact), and which update feeds are taken (UpdateFeed.TryParse).</summary>
+/// <summary>What a shared bug report hides (BugReport.Redact), which update feeds are taken (UpdateFeed.TryParse),
+/// and which launches run an installer hook (InstallerHooks.ShouldRun).</summary>
 public sealed class SupportAndUpdatesTests
 {
     [Theory]
@@ -36,4 +37,11 @@ public sealed class SupportAndUpdatesTests
         Assert.Equal(accepted, UpdateFeed.TryParse(text, out var address));
         Assert.Equal(accepted ? text : null, address);
     }
+
+    [Theory]
+    [InlineData(new string[0], true, false)]                          // an installed copy started as usual
+    [InlineData(new[] { "--veloapp-updated", "1.1.0" }, true, true)]
+    [InlineData(new[] { "--veloapp-updated", "1.1.0" }, false, false)] // not beside the updater
+    public void Only_a_hook_call_beside_the_updater_runs_a_hook(string[] args, bool updaterBeside, bool runs) =>
+        Assert.Equal(runs, InstallerHooks.ShouldRun(args, "/opt/DaltaNex/current", path => updaterBeside && path == "/opt/DaltaNex/Update.exe"));
 }

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using DaltaNex.App;
 using DaltaNex.Presentation.Updates;
+using Microsoft.Extensions.Time.Testing;
 
 namespace DaltaNex.Tests;
 
@@ -82,22 +83,39 @@ public sealed class UpdateEngineTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_dir, "packages", "DaltaNex-1.1.0-full.nupkg")));
     }
 
+    [Fact]
+    public async Task A_check_restored_an_hour_old_is_repeated_only_once_its_day_is_over()
+    {
+        Publish("1.0.0", "");
+        var clock = new FakeTimeProvider();
+        var (_, states, _) = Start(clock, lastCheck: clock.GetUtcNow().AddHours(-1));
+
+        clock.Advance(TimeSpan.FromMinutes(1));
+        await Task.Delay(200);
+        Assert.Empty(states);
+
+        clock.Advance(TimeSpan.FromHours(23));
+        for (var waited = 0; !states.Contains(UpdateState.UpToDate) && waited < 10_000; waited += 20) await Task.Delay(20);
+        Assert.Equal([UpdateState.Checking, UpdateState.UpToDate], states);
+    }
+
     public void Dispose()
     {
         _http.Close();
         Directory.Delete(_dir, recursive: true);
     }
 
-    private (AppUpdater Updater, List<UpdateState> States, List<string> Answers) Start()
+    /// <summary>The updater as the start makes it; with a clock, it checks on its own after <paramref name="lastCheck"/>.</summary>
+    private (AppUpdater Updater, List<UpdateState> States, List<string> Answers) Start(TimeProvider? clock = null, DateTimeOffset? lastCheck = null)
     {
         var engine = VelopackUpdateEngine.Create(_feed, "1.0.0", Path.Combine(_dir, "packages"), _ => { })!;
-        var updater = new AppUpdater(engine, TimeProvider.System, "1.0.0", () => false, () => { });
+        var updater = new AppUpdater(engine, clock ?? TimeProvider.System, "1.0.0", () => false, () => { });
         var states = new List<UpdateState>();
         var answers = new List<string>();
         updater.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppUpdater.State)) states.Add(updater.State); };
         updater.ManualCheckUpToDate += (_, _) => answers.Add("up to date");
         updater.ManualCheckFailed += (_, _) => answers.Add("failed");
-        updater.Restore(checksAutomatically: false, lastCheck: null);
+        updater.Restore(checksAutomatically: clock is not null, lastCheck);
         updater.Start();
         return (updater, states, answers);
     }
