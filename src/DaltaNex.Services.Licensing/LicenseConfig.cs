@@ -66,7 +66,7 @@ public static class LicenseConfig
     /// of blocking the UI.
     /// </summary>
     public static readonly TimeSpan HttpTimeout = TimeSpan.FromSeconds(8);
-    /// <summary>P1-a: refresh cadence dropped 15 min → 5 min. Every /status call slid the server's
+    /// <summary>Refresh cadence dropped 15 min → 5 min. Every /status call slid the server's
     /// 72h offline anchor forward, so a human's ~8-refreshes-per-session kept reseeding the grace
     /// bank indefinitely, an effectively permanent license off one activation. That loop is broken
     /// separately (perpetuity now latches on activation); the shorter period halves the activation

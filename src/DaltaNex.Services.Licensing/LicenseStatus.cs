@@ -2,12 +2,12 @@ using System;
 
 namespace DaltaNex.Services.Licensing;
 
-/// <summary>The app's single licence state (app-restructure-plan §4 Task 5).</summary>
+/// <summary>The app's single licence state.</summary>
 /// <param name="Plan">Subscription tier only (Basic/Popular/Power/Pro/Unlimited): always null for packs.
 /// Pack credits are folded into <see cref="FreeUsedToday"/>/<see cref="FreeRemaining"/>, the real
 /// server balance <c>freeLimit + creditCount</c>, so one counter covers gate, ledger, telemetry and nav.
 /// The pack name still rides in <see cref="PlanName"/> for display only (home incomplete nav).</param>
-/// <param name="FreeUsed">Free drama downloaded on <paramref name="FreeCheckedAt"/>'s UTC day, the #48 per-day scope.</param>
+/// <param name="FreeUsed">Free drama downloaded on <paramref name="FreeCheckedAt"/>'s UTC day.</param>
 /// <param name="FreeLimit">Daily free allowance: use <see cref="FreeRemaining"/> as "left".</param>
 /// <param name="CooldownUntil">Server walk-in-refund cooldown. Licensing still reports the truth
 /// and only this surfaces the notice; the drama-count gate alone permits a free fetch now.</param>
@@ -65,7 +65,7 @@ public sealed record LicenseStatus
 }
 
 /// <summary>
-/// `Reason` names follow the canonical vocabulary (domain-kits/tiktok-licensing.md, the same
+/// `Reason` names follow the canonical vocabulary (the same
 /// eleven the webtoon app emits).
 /// </summary>
 public sealed record LicenseActionResult(bool Ok, string? Reason, DateTime? CooldownUntil = null);
