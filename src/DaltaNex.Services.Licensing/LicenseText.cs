@@ -114,8 +114,8 @@ public static class LicenseText
         // Without an expiry date no date suffix is shown.
         if (s.ExpiresAt is not { } paidThrough) return "";
         // Only monthly and yearly plans renew; other plans just show their end date.
-        var planKind = s.Plan is "month" or "year";
-        if (!planKind)
+        var renews = s.Plan is "month" or "year";
+        if (!renews)
             return " · until " + Day(paidThrough);
         // When the paid-until date equals the expiry there's no buffer, so a single date is shown.
         if (s.PaidUntil == paidThrough)
