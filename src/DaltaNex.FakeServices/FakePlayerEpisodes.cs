@@ -47,8 +47,7 @@ public sealed class FakePlayerEpisodes : IPlayerEpisodes
         }
         // A constructor video wins over TSD_SAMPLE_VIDEO. The missing-video failure comes only
         // after the full simulated progress.
-        string path = _video ?? SampleVideo ?? throw new PlaybackException("The sample has no video. Set TSD_SAMPLE_VIDEO to a video file to try the player.");
-        return path;
+        return _video ?? SampleVideo ?? throw new PlaybackException("The sample has no video. Set TSD_SAMPLE_VIDEO to a video file to try the player.");
     }
 
     public void Delete(string path) { }
