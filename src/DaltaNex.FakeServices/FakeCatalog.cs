@@ -91,8 +91,8 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
 
     /// <remarks>
     /// A profile link opens that creator's sample dramas, any other TikTok link falls back to <c>sdw</c>,
-    /// and a bare series id opens <c>csm</c>. Other web pages count as opened, anything else as a link
-    /// that isn't one; a line whose dramas were all found already counts as broken.
+    /// and a bare series id opens <c>csm</c>. Other web pages count as not on TikTok, anything else as
+    /// failed; a line whose dramas were all found already counts as a duplicate.
     /// </remarks>
     public async Task<LinkResults> FindLinksAsync(string text, CancellationToken cancellationToken = default)
     {
@@ -100,8 +100,8 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
         await Task.Delay(_latency * 2, _clock, cancellationToken);
         List<FoundDrama> found = [];
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        (int links, int opened, int broken) = (0, 0, 0);
-        string? failureDetail = null;
+        (int failed, int notTikTok, int duplicates) = (0, 0, 0);
+        string? otherHost = null;
         // A null text is read as empty, and blank or whitespace-only lines are dropped, so empty
         // input returns no cards and all counts zero.
         foreach (var line in (text ?? "").Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
@@ -113,26 +113,26 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
                 : line.Contains("tiktok.com", StringComparison.OrdinalIgnoreCase) ? (["sdw"], LinkSource.ShareLink)
                 : BareId().IsMatch(line) ? (["csm"], LinkSource.DramaId)
                 : ([], LinkSource.ShareLink);
-            // An unknown profile handle also lands here with no ids, and counts as an opened page
-            // or a link that isn't one, like any unmatched line.
+            // An unknown profile handle also lands here with no ids, and counts as a page not on
+            // TikTok or a link that failed, like any unmatched line.
             if (ids.Length == 0)
             {
                 if (WebHost().Match(line) is { Success: true } host)
                 {
-                    ++opened;
+                    ++notTikTok;
                     // Only the first web host is kept as the detail; later ones still add to the
-                    // opened count.
-                    failureDetail ??= host.Groups[1].Value;
+                    // not-on-TikTok count.
+                    otherHost ??= host.Groups[1].Value;
                 }
                 else
-                    ++links;
+                    ++failed;
                 continue;
             }
             var anyKept = false;
             foreach (var id in ids)
             {
                 // Ids already found on an earlier line are skipped, so a pasted link repeated
-                // twice gives one card and one broken line.
+                // twice gives one card and one duplicate line.
                 if (!seen.Add(id))
                     continue;
                 // First, not FirstOrDefault: every id reaching here comes from the sample list or
@@ -141,9 +141,9 @@ public sealed partial class FakeCatalog(TimeSpan? latency = null, TimeProvider? 
                 anyKept = true;
             }
             if (!anyKept)
-                ++broken;
+                ++duplicates;
         }
-        return new(found, links, opened, failureDetail, broken);
+        return new(found, failed, notTikTok, otherHost, duplicates);
     }
 
     /// <remarks>
