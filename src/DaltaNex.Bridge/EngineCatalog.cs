@@ -59,12 +59,12 @@ public sealed partial class EngineCatalog : ICatalogService
             var title = group.Title;
             // The "all" option becomes the group's default label and is left out of the choices;
             // without one the label reads, for example, "Any genre".
-            var choice = group.Options.FirstOrDefault(option => option.IsAll)?.Name
-                         ?? "Any " + group.Title.ToLowerInvariant();
+            var anyLabel = group.Options.FirstOrDefault(option => option.IsAll)?.Name
+                           ?? "Any " + group.Title.ToLowerInvariant();
             var choices = new List<FilterChoice>();
             choices.AddRange(group.Options.Where(option => !option.IsAll)
                 .Select(option => new FilterChoice(group.IsRelease ? DatePrefix + option.DateType : option.Id, option.Name)));
-            return new FilterGroup(id, title, choice, choices);
+            return new FilterGroup(id, title, anyLabel, choices);
         }));
         return groups;
     }
@@ -96,7 +96,7 @@ public sealed partial class EngineCatalog : ICatalogService
             _ => CatalogShelf.All,
         };
         var query = new CatalogQuery(shelf, "auto", tags, dateType);
-        var page = await Run(() => _catalog.GetPageAsync(query, cursor ?? "", cancellationToken, 20));
+        var page = await Run(() => _catalog.GetPageAsync(query, cursor ?? "", cancellationToken, CatalogService.PageSize));
         // A page claiming more but giving an empty cursor is treated as the end, so the caller
         // never asks again with an empty cursor.
         var more = page.HasMore && page.NextCursor.Length > 0;
@@ -174,16 +174,16 @@ public sealed partial class EngineCatalog : ICatalogService
         if (words.Count == 0)
             return new CatalogPage(Array.Empty<DramaCard>(), null, false);
 
-        var (index, next) = SearchCursor(cursor);
+        var (generation, next) = SearchCursor(cursor);
         var found = new List<DramaCard>();
         var clock = Stopwatch.StartNew();
         while (true)
         {
-            // Find scans what the index has read so far, from position next in generation index;
+            // Find scans what the index has read so far, from position next in that generation;
             // Generation and End tell the next round where to resume.
-            var look = Index.Find(words, index, next);
+            var look = Index.Find(words, generation, next);
             found.AddRange(look.Matches.Select(CardOf));
-            index = look.Generation;
+            generation = look.Generation;
             next = look.End;
             if (look.Complete)
                 return new CatalogPage(found, null, false);
@@ -193,7 +193,7 @@ public sealed partial class EngineCatalog : ICatalogService
             if (found.Count > 0 || clock.Elapsed >= SearchPart)
             {
                 return new CatalogPage(found,
-                    index.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" +
+                    generation.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" +
                     next.ToString(System.Globalization.CultureInfo.InvariantCulture), true);
             }
             // Only reached when nothing matched yet and time remains: the index reads more titles
@@ -202,7 +202,7 @@ public sealed partial class EngineCatalog : ICatalogService
         }
     }
 
-    private static (int Index, int Next) SearchCursor(string? cursor)
+    private static (int Generation, int Next) SearchCursor(string? cursor)
     {
         // Anything that isn't exactly two unsigned integers joined by a colon, including null or
         // an empty string, starts a fresh search as (-1, 0). NumberStyles.None rejects signs and
@@ -210,10 +210,10 @@ public sealed partial class EngineCatalog : ICatalogService
         var parts = (cursor ?? "").Split(':');
         return parts.Length == 2
                && int.TryParse(parts[0], System.Globalization.NumberStyles.None,
-                   System.Globalization.CultureInfo.InvariantCulture, out var index)
+                   System.Globalization.CultureInfo.InvariantCulture, out var generation)
                && int.TryParse(parts[1], System.Globalization.NumberStyles.None,
                    System.Globalization.CultureInfo.InvariantCulture, out var next)
-            ? (index, next)
+            ? (generation, next)
             : (-1, 0);
     }
 
