@@ -52,21 +52,17 @@ public sealed partial class EngineCatalog : ICatalogService
     {
         RequirePage();
         var rows = await Run(() => _catalog.GetFiltersAsync(cancellationToken));
-        var groups = new List<FilterGroup>();
-        groups.AddRange(rows.Select((CatalogFilterGroup group) =>
+        return rows.Select(group =>
         {
             var id = group.IsRelease ? "release" : group.Title;
-            var title = group.Title;
             // The "all" option becomes the group's default label and is left out of the choices;
             // without one the label reads, for example, "Any genre".
             var anyLabel = group.Options.FirstOrDefault(option => option.IsAll)?.Name
                            ?? "Any " + group.Title.ToLowerInvariant();
-            var choices = new List<FilterChoice>();
-            choices.AddRange(group.Options.Where(option => !option.IsAll)
-                .Select(option => new FilterChoice(group.IsRelease ? DatePrefix + option.DateType : option.Id, option.Name)));
-            return new FilterGroup(id, title, anyLabel, choices);
-        }));
-        return groups;
+            var choices = group.Options.Where(option => !option.IsAll)
+                .Select(option => new FilterChoice(group.IsRelease ? DatePrefix + option.DateType : option.Id, option.Name)).ToList();
+            return new FilterGroup(id, group.Title, anyLabel, choices);
+        }).ToList();
     }
 
     public async Task<CatalogPage> GetPageAsync(
@@ -103,9 +99,7 @@ public sealed partial class EngineCatalog : ICatalogService
         _log?.Invoke($"Catalogue: {request.Shelf} from cursor '{cursor ?? "0"}'" +
                      $"{(tags.Count > 0 || dateType > 0 ? " (filtered)" : "")}: " +
                      $"{page.Dramas.Count} dramas, more {(more ? "yes" : "no")}, next cursor '{page.NextCursor}'.");
-        var cards = new List<DramaCard>();
-        cards.AddRange(page.Dramas.Select(CardOf));
-        return new CatalogPage(cards,
+        return new CatalogPage(page.Dramas.Select(CardOf).ToList(),
             more ? page.NextCursor : null, more)
         {
             UpdatedAt = page.UpdatedAt,

@@ -97,9 +97,7 @@ public sealed class EnginePlayerEpisodes : IPlayerEpisodes {
             // Logged only when there are subtitles. An empty list is a normal answer.
             if (raw.Count > 0)
                 log?.Invoke($"Player: episode {episode} has subtitles in {string.Join(", ", raw.Select(w => w.Lang))}.");
-            var subs = new List<PlayerSubtitle>();
-            subs.AddRange(raw.Select(w => new PlayerSubtitle(w.Lang, w.Path)));
-            return subs;
+            return raw.Select(w => new PlayerSubtitle(w.Lang, w.Path)).ToList();
         } catch (Exception ex) when (ex is not OutOfMemoryException) {
             if (!cancellationToken.IsCancellationRequested)
                 log?.Invoke($"Player: episode {episode}'s subtitles didn't come ({ex.GetType().Name}): {ex.Message}");
