@@ -655,7 +655,7 @@ public sealed class EngineDownloadQueue : IDownloadQueue
                 ? _holds.TryGetValue(group.DramaId, out var hold) ? hold.Reason : "limit" : null,
             WaitingForLicence = state == DownloadState.Waiting
                 && items.Any(job => job.Status == DownloadStatus.Queued && job.StatusText == DownloadEngine.CheckingLicenceText),
-            FreeLimit = _holds.TryGetValue(group.DramaId, out var hold2) && hold2.Limit > 0 ? hold2.Limit : 2,
+            FreeLimit = _holds.TryGetValue(group.DramaId, out var limitHold) && limitHold.Limit > 0 ? limitHold.Limit : 2,
             AddedAt = _order.GetValueOrDefault(group),
             Kind = downloads,
         };

@@ -63,7 +63,7 @@ public sealed class EngineDramaDetails : IDramaDetails
         // ProbeAsync.
         return await _probing.GetOrAdd(
             id,
-            static (key, sender) => new Lazy<Task<DramaFormats>>(() => sender!.ProbeAsync(key)),
+            static (key, self) => new Lazy<Task<DramaFormats>>(() => self!.ProbeAsync(key)),
             this).Value.WaitAsync(cancellationToken);
     }
 

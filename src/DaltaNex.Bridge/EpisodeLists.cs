@@ -54,7 +54,7 @@ public sealed class EpisodeLists
         // publishes.
         Lazy<Task<Drama>> loading = _loading.GetOrAdd(
             dramaId,
-            static (id, sender) => new Lazy<Task<Drama>>(() => sender!.LoadAsync(id), LazyThreadSafetyMode.ExecutionAndPublication),
+            static (id, self) => new Lazy<Task<Drama>>(() => self!.LoadAsync(id), LazyThreadSafetyMode.ExecutionAndPublication),
             this);
 
         // WaitAsync drops only this caller's wait when it cancels. The shared load keeps running
