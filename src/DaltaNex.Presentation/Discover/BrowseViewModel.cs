@@ -277,10 +277,9 @@ public sealed class BrowseViewModel : ObservableObject
         OnPropertyChanged(nameof(Title));
         if (IsSearching)
         {
-            var text = query; // Captured by SearchPager
             // A search feed is new each time and is never put in _catalog, so retyping a query
             // loads it again.
-            Show(new CardFeed(new SearchPager(_service, text),
+            Show(new CardFeed(new SearchPager(_service, query),
                 (card, index) => CardModel.From(card, CardContext.Browse, index),
                 _log, _clock));
         }
@@ -352,9 +351,9 @@ public sealed class BrowseViewModel : ObservableObject
         // Saved rows are shown only before any groups are known, so they never overwrite a list
         // already loaded.
         if (_groups.Count == 0
-            && _saved?.LoadRows(SavedRowsName) is { Count: > 0 } pills) // What it loaded last, until it reloads.
+            && _saved?.LoadRows(SavedRowsName) is { Count: > 0 } savedRows) // What it loaded last, until it reloads.
         {
-            _groups = pills;
+            _groups = savedRows;
             UpdateRows();
         }
         try

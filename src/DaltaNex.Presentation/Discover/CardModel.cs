@@ -94,7 +94,7 @@ namespace DaltaNex.Presentation.Discover {
                 IsNew = context == CardContext.New && card.IsNew,
                 IsHot = context == CardContext.Latest && card.IsHot,
                 Hue = card.Hue ?? HueOf(card.Id),
-                AccessibleName = rank is { } change ? $"Number {change}: {title}" : title,
+                AccessibleName = rank is { } number ? $"Number {number}: {title}" : title,
                 Source = card,
             };
         }
