@@ -21,14 +21,14 @@ public sealed record StorageSpace(string Value, string Unit, string Description)
     /// <summary>The free space on a drive whose letter and totals are being told in words.</summary>
     public static StorageSpace Of(string root, ulong free, ulong total)
     {
-        var (fr, fu) = Amount(free);
-        var (tr, tu) = Amount(total);
+        var (freeValue, freeUnit) = Amount(free);
+        var (totalValue, totalUnit) = Amount(total);
         // A root that already ends in a colon reads "Drive E:"; any other root gets a colon
         // appended and no "Drive" prefix, so "E" becomes "E:".
         var drive = root.EndsWith(':') ? $"Drive {root}" : root + ":";
         // The Value field repeats the free amount alone, while the unit carries " free" so the two
         // halves read "4.8" then "GB free".
-        return new(fr, $"{fu} free", $"{drive} {fr} {fu} free of {tr} {tu}");
+        return new(freeValue, $"{freeUnit} free", $"{drive} {freeValue} {freeUnit} free of {totalValue} {totalUnit}");
     }
 
     /// <summary>
