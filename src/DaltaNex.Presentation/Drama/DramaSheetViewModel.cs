@@ -92,7 +92,7 @@ public sealed class DramaSheetViewModel : ObservableObject
     public int Hue => _detail?.Hue ?? _card.Hue ?? CardModel.HueOf(_card.Id);
 
     // ---- metadata ----
-    public string EpisodeCount => Episodes0 > 0 ? Episodes0.ToString(CultureInfo.InvariantCulture) : "";
+    public string EpisodeCount => EpisodeTotal > 0 ? EpisodeTotal.ToString(CultureInfo.InvariantCulture) : "";
     /// <summary>
     /// A missing or zero view count shows as blank rather than "0".
     /// </summary>
@@ -109,7 +109,7 @@ public sealed class DramaSheetViewModel : ObservableObject
     // ---- the episode chips ----
     public ObservableCollection<EpisodeChip> Episodes { get; } = [];
 
-    private int Episodes0 => _detail?.Episodes ?? _card.Episodes;
+    private int EpisodeTotal => _detail?.Episodes ?? _card.Episodes;
 
     // ---- the download options ----
     public IReadOnlyList<QualityRung> Rungs
@@ -136,15 +136,13 @@ public sealed class DramaSheetViewModel : ObservableObject
         {
             if (_detail is not { SubtitleLanguages: { Count: > 0 } languages })
             {
-                IReadOnlyList<SubtitleChoice> emptyChoices = [];
-                return emptyChoices;
+                return [];
             }
 
             List<SubtitleChoice> choices = [];
             choices.AddRange(languages.Select(l => new SubtitleChoice(l, l == _subtitles)));
             choices.Add(new SubtitleChoice(null, _subtitles is null));
-            IReadOnlyList<SubtitleChoice> subtitleChoices = new ReadOnlyListView<SubtitleChoice>(choices);
-            return subtitleChoices;
+            return new ReadOnlyListView<SubtitleChoice>(choices);
         }
     }
 
@@ -307,7 +305,7 @@ public sealed class DramaSheetViewModel : ObservableObject
         int[] selected = Episodes.Where(chip => chip.IsSelected).Select(chip => chip.Number).ToArray();
         // The stamped card carries the detail's title and episode count, which may differ from
         // what the card first held.
-        DramaCard stamped = _card with { Title = Title, Episodes = Episodes0 };
+        DramaCard stamped = _card with { Title = Title, Episodes = EpisodeTotal };
         // Null means the drama has no subtitles at all; an empty string means it has some but the
         // user turned them off.
         string? subtitles = _detail?.SubtitleLanguages.Count > 0 ? _subtitles ?? "" : null;
