@@ -244,16 +244,16 @@ public static class CookieStore
     /// </summary>
     public static ToolCookies? ForTool()
     {
-        var header = ReadText();
+        var text = ReadText();
         // An empty jar, or one that cannot be read, gives null rather than an empty file.
-        if (header.Length == 0) { return null; }
+        if (text.Length == 0) { return null; }
         try
         {
-            var library = EnsureRunDir();
-            var path = Path.Combine(library, "ck-" + Guid.NewGuid().ToString("N") + ".txt");
+            var dir = EnsureRunDir();
+            var path = Path.Combine(dir, "ck-" + Guid.NewGuid().ToString("N") + ".txt");
             // No byte-order mark is written, so the first bytes of the file are the Netscape
             // header line itself.
-            var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(header);
+            var bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(text);
             try
             {
                 // CreateNew fails instead of overwriting when the name already exists. The GUID

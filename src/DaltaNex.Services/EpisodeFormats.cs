@@ -64,21 +64,21 @@ public static partial class EpisodeFormats
 	private static async Task<PageRead> FetchAsync(string episodeId)
 	{
 		var page = TikTokUrls.Base + "/@_/video/" + episodeId;
-		var wide = new List<string>();
+		var setCookies = new List<string>();
 		string? html;
 		try
 		{
-			html = await Resolver.GetTikTokAsync(page, accept: "text/html,application/xhtml+xml,*/*;q=0.8", wide: wide);
+			html = await Resolver.GetTikTokAsync(page, accept: "text/html,application/xhtml+xml,*/*;q=0.8", setCookies: setCookies);
 		}
 		catch (Exception ex) when (ex is not OutOfMemoryException) { return new PageRead(null, 0); }
 		if (html is null)
 			return new PageRead(null, 0);
 
-		var page_ = ParsePage(html);
+		var read = ParsePage(html);
 		// Page address and cookies are attached only when formats were found; a page without an
 		// offer keeps its status alone.
-		return page_.Offer is null ? page_
-			: page_ with { Offer = page_.Offer with { PageUrl = page, PageCookies = TikTokWide(wide) } };
+		return read.Offer is null ? read
+			: read with { Offer = read.Offer with { PageUrl = page, PageCookies = TikTokWide(setCookies) } };
 	}
 
 	/// <summary>
@@ -199,8 +199,8 @@ public static partial class EpisodeFormats
 		try
 		{
 			using var doc = JsonDocument.Parse(blob.Groups[1].Value);
-			var video = doc.RootElement;
-			if (!video.TryGetProperty("__DEFAULT_SCOPE__", out var scope)
+			var root = doc.RootElement;
+			if (!root.TryGetProperty("__DEFAULT_SCOPE__", out var scope)
 				|| !scope.TryGetProperty("webapp.video-detail", out var detail))
 				return new(null, 0);
 			// A statusCode beyond int range is clamped rather than wrapped; a missing or
@@ -208,21 +208,21 @@ public static partial class EpisodeFormats
 			var status = (int)Math.Clamp(Number(detail, "statusCode"), int.MinValue, int.MaxValue);
 			if (!detail.TryGetProperty("itemInfo", out var itemInfo)
 				|| !itemInfo.TryGetProperty("itemStruct", out var itemStruct)
-				|| !itemStruct.TryGetProperty("video", out var visual))
+				|| !itemStruct.TryGetProperty("video", out var video))
 				return new(null, status);
 
 			var renditions = new List<Rendition>();
 			// Keys sort highest first, so tiers come out from sharpest to lowest.
 			var byHeight = new SortedDictionary<int, (bool Hevc, bool Avc)>(Comparer<int>.Create((a, b) => b.CompareTo(a)));
-			if (visual.TryGetProperty("bitrateInfo", out var rates) && rates.ValueKind == JsonValueKind.Array)
+			if (video.TryGetProperty("bitrateInfo", out var rates) && rates.ValueKind == JsonValueKind.Array)
 				foreach (var r in rates.EnumerateArray())
-					if (Describe(r) is { } rr)
+					if (Describe(r) is { } rendition)
 					{
 						// One tier per resolution, noting which codecs offer it.
-						byHeight.TryGetValue(rr.Resolution, out var c);
+						byHeight.TryGetValue(rendition.Resolution, out var c);
 						// A rendition not marked HEVC counts as AVC for its tier.
-						byHeight[rr.Resolution] = (c.Hevc || rr.Hevc, c.Avc || !rr.Hevc);
-						renditions.Add(rr);
+						byHeight[rendition.Resolution] = (c.Hevc || rendition.Hevc, c.Avc || !rendition.Hevc);
+						renditions.Add(rendition);
 					}
 			if (byHeight.Count == 0)
 				return new(null, status);
@@ -230,7 +230,7 @@ public static partial class EpisodeFormats
 
 			var languages = new List<string>();
 			var tracks = new List<SubtitleTrack>();
-			if (visual.TryGetProperty("subtitleInfos", out var subs) && subs.ValueKind == JsonValueKind.Array)
+			if (video.TryGetProperty("subtitleInfos", out var subs) && subs.ValueKind == JsonValueKind.Array)
 				foreach (var s in subs.EnumerateArray())
 				{
 					if (!s.TryGetProperty("Url", out var urlEl) || urlEl.ValueKind != JsonValueKind.String) continue;
@@ -270,7 +270,7 @@ public static partial class EpisodeFormats
 	private static long Number(JsonElement parent, string name)
 		=> !parent.TryGetProperty(name, out var value) ? 0
 			: value.ValueKind == JsonValueKind.String
-				? long.TryParse(value.GetString(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var text) ? text : 0
+				? long.TryParse(value.GetString(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : 0
 				: value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : 0;
 	private static Rendition? Describe(JsonElement r)
 	{
