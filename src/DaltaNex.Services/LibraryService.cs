@@ -528,18 +528,18 @@ public static class LibraryService
                 sb.AppendLine($"file '{t.Replace("\\", "/").Replace("'", "'\\''")}'");
             await File.WriteAllTextAsync(list, sb.ToString(), ct);
 
-            var psi2 = MediaTools.Psi(ffmpeg);
+            var joinPsi = MediaTools.Psi(ffmpeg);
             // "-safe 0" lets the list give absolute paths from the temp folder.
-            var a2 = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-f", "concat", "-safe", "0", "-i", list, "-c", "copy" };
+            var joinArgs = new List<string> { "-y", "-hide_banner", "-loglevel", "error", "-f", "concat", "-safe", "0", "-i", list, "-c", "copy" };
             // aac_adtstoasc converts ADTS audio from the TS parts into the form MP4 expects.
-            if (anyAudio) a2.AddRange(new[] { "-bsf:a", "aac_adtstoasc" });
-            a2.AddRange(new[] { "-movflags", "+faststart", "-f", "mp4", partial });
-            foreach (var a in a2) psi2.ArgumentList.Add(a);
-            var (code2, _, err2) = await MediaTools.RunAsync(psi2, ct);
-            if (code2 != 0 || !File.Exists(partial) || new FileInfo(partial).Length == 0)
+            if (anyAudio) joinArgs.AddRange(new[] { "-bsf:a", "aac_adtstoasc" });
+            joinArgs.AddRange(new[] { "-movflags", "+faststart", "-f", "mp4", partial });
+            foreach (var a in joinArgs) joinPsi.ArgumentList.Add(a);
+            var (joinCode, _, joinErr) = await MediaTools.RunAsync(joinPsi, ct);
+            if (joinCode != 0 || !File.Exists(partial) || new FileInfo(partial).Length == 0)
             {
                 SafeDelete(partial);
-                throw new InvalidOperationException("Merge failed: " + Tail(err2));
+                throw new InvalidOperationException("Merge failed: " + Tail(joinErr));
             }
             // A source that fell apart mid-episode can produce a file that "passes"
             // while missing a stretch — check it really is the whole drama.
@@ -591,12 +591,12 @@ public static class LibraryService
         var recorded = MergedRecord.Read(Path.GetDirectoryName(outPath)!);
         // The record only counts when it was written for this exact output path. A record made for
         // another file falls through to the duration check.
-        if (recorded is (var recordedFor, var read)
+        if (recorded is (var recordedFor, var recordedEpisodes)
             && string.Equals(recordedFor, outPath, StringComparison.OrdinalIgnoreCase))
         {
             // Redoing the merge is allowed only if every episode the old merge recorded is among
             // the episodes joining now. Otherwise the old file holds something that would be lost.
-            int lost = read.Count(n => !joining.Contains(n));
+            int lost = recordedEpisodes.Count(n => !joining.Contains(n));
             return lost == 0 ? null
                 : $"\"{name}\" was kept: it holds {lost} episode(s) that aren't in this folder now.";
         }
@@ -604,11 +604,11 @@ public static class LibraryService
         // A merge without a record: one clearly longer than these episodes together
         // holds more than this folder does, so it is kept.
         if (seconds <= 0) return null;
-        var has = await MediaTools.ProbeAsync(outPath, ct);
+        var existing = await MediaTools.ProbeAsync(outPath, ct);
         // With no record, the existing merge is kept only when it is more than 2% plus 2 s longer
         // than these episodes. For 1000 s of episodes, that means over 1022 s. The slack allows
         // for container overhead in a re-merge of the same set.
-        return has is not null && has.Duration > 0 && has.Duration > seconds * 1.02 + 2
+        return existing is not null && existing.Duration > 0 && existing.Duration > seconds * 1.02 + 2
             ? $"\"{name}\" was kept: it's longer than these episodes together."
             : null;
     }
