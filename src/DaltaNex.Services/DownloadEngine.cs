@@ -922,7 +922,7 @@ public sealed class DownloadEngine
                     if (outcome == DirectOutcome.Refused)
                     {
                         // TikTok refused the episode; ask again after a wait.
-                        var why = $@"ERROR: [TikTok] {job.EpisodeId}: Video not available, status code {100004}";
+                        var why = $@"ERROR: [TikTok] {job.EpisodeId}: Video not available, status code {EpisodeFormats.Refused}";
                         var wait = WaitBeforeAskingAgain(why, attempt, RefusalWaits);
                         if (wait is not { } pause)
                         {
@@ -1046,7 +1046,7 @@ public sealed class DownloadEngine
         try { read = await ReadPage(job.EpisodeId, ct); }
         catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
         { return DirectOutcome.NotThisWay; }
-        if (read.Status == 100004) return DirectOutcome.Refused;
+        if (read.Status == EpisodeFormats.Refused) return DirectOutcome.Refused;
 
         if (job.Kind == JobKind.Video)
         {
@@ -1188,7 +1188,7 @@ public sealed class DownloadEngine
 
         // The name is shortened so the whole path stays under Windows' 260-character limit.
         int budget = Math.Clamp(MaxPathChars - OutputRoot.Length - PathTailChars,
-            TotalParallelLimit, 120);
+            16, 120);
         var name = SafeNames.Component(job.DramaName, budget);
 
         // A folder under the older naming is reused when it exists.
@@ -1344,7 +1344,7 @@ public sealed class DownloadEngine
     {
         string ceiling = quality switch
         {
-            PlayerQuality => "[height<=2048]",
+            "1080p" => "[height<=2048]",
             "720p"  => "[height<=1440]",
             "540p"  => "[height<=1152]",
             _       => ""
