@@ -91,8 +91,7 @@ public sealed class CatalogService
 
         // When a single first-page refusal is passed on, mustHaveDramas makes ParsePage throw on
         // the 10101 status.
-        var page = ParsePage(body, mustHaveDramas);
-        return page;
+        return ParsePage(body, mustHaveDramas);
     }
 
     /// <summary>The drama endpoints' own refusal: status 10101.</summary>
