@@ -149,11 +149,11 @@ public sealed class SettingsViewModel : ObservableObject
 		// 3 dramas take up to 4 episodes each.
 		get
 		{
-			var descriptions = "How many dramas, and episodes per drama, download together";
+			var description = "How many dramas, and episodes per drama, download together";
 			if (AtOnceCapped)
-				descriptions += $". {DownloadOptions.TotalAtOnce.ToString(CultureInfo.InvariantCulture)} downloads at once at most, so {Units.Count(Current.DramasAtOnce, "drama")} take up to {Units.Count(MostEpisodes, "episode")} each";
+				description += $". {DownloadOptions.TotalAtOnce.ToString(CultureInfo.InvariantCulture)} downloads at once at most, so {Units.Count(Current.DramasAtOnce, "drama")} take up to {Units.Count(MostEpisodes, "episode")} each";
 
-			return descriptions;
+			return description;
 		}
 	}
 
@@ -343,9 +343,9 @@ public sealed class SettingsViewModel : ObservableObject
 	{
 		// Copied to a local, so replacing the delegate during the await doesn't change which one
 		// runs.
-		var refresh = ResetApp;
-		if (refresh is not null)
-			await refresh();
+		var reset = ResetApp;
+		if (reset is not null)
+			await reset();
 
 		// An empty name tells bindings that every property changed, since a reset can change every
 		// row.
