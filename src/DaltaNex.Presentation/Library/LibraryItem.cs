@@ -6,9 +6,9 @@ using DaltaNex.Presentation.Catalog;
 /// <summary>
 /// A drama as it exists LOCALLY — the unit of the My Library surface. Built entirely from
 /// already-downloaded data (downloads.json + the offline catalog + the UxDom prefs); it NEVER reads a stream
-/// URL, token, or signed link (DATA-CONTRACT §6 — the offline-first promise is about SHOWING this safely, not
+/// URL, token, or signed link (the offline-first promise is about SHOWING this safely, not
 /// fetching more). Platform-free value type so this is host-testable; the Android host lists these, it does not
-/// re-derive "what's here" (F4 — one truth, no second copy per surface).
+/// re-derive "what's here" (one truth, no second copy per surface).
 /// </summary>
 public sealed record LibraryItem
 {
@@ -57,7 +57,7 @@ public sealed record LibraryItem
     /// <summary>
     /// The framework-free card this item projects to, for the EXISTING cover presenter
     /// (<c>CoverPresentation.For(new DramaCard { ... })</c>) — the same single cover-lane truth the Library row
-    /// shares (F4: one cover presenter, not a second). Only the fields the cover lane reads are carried.
+    /// shares (one cover presenter, not a second). Only the fields the cover lane reads are carried.
     /// </summary>
     public DramaCard Drama => new()
     {

@@ -216,7 +216,7 @@ public sealed class LibraryViewModel : ObservableObject
 
         // Each request asks only for that item's missing episodes, and every drama goes to the
         // queue in a single call.
-        var result = await _downloads.AddAsync(todo.Select(item => new DownloadRequest(item.Drama!, item.Missing)).ToList());
+        var result = await _downloads.AddAsync(todo.Select(item => new DownloadRequest(item.Drama, item.Missing)).ToList());
         // When ExplainRefusals returns true it has already told the user why the batch was
         // refused. It gets a retry that runs the same request again with the original ids.
         if (_downloads.ExplainRefusals(result, todo.Length, () => _ = UpdateAsync(dramaIds))) return;
