@@ -65,7 +65,7 @@ public static partial class BugReport
 
         // How many signal lines the message carries, from the most to none, one block at a time,
         // until the whole thing fits. The state stays; the rest is in the file.
-        var FilesNote = $"{Environment.NewLine}The full report, with the app log, is in the attached file.{Environment.NewLine}";
+        var filesNote = $"{Environment.NewLine}The full report, with the app log, is in the attached file.{Environment.NewLine}";
         // Starting value only: the loop below always reassigns it, since the list of counts it
         // walks is never empty.
         var summary = header + rendered;
@@ -78,7 +78,7 @@ public static partial class BugReport
             var signal = keep > 0 && problems.Count > 0
                 ? Block($"Recent warnings and errors (the last {Math.Min(keep, problems.Count)})", problems.TakeLast(keep).Select(line => Clip(line, 220)))
                 : "";
-            summary = header + rendered + signal + FilesNote;
+            summary = header + rendered + signal + filesNote;
             if (summary.Length <= SummaryLimit)
             {
                 break;
@@ -89,7 +89,7 @@ public static partial class BugReport
             // Cuts the overlong text so that the cut part, the ellipsis, a newline and the note
             // come to about SummaryLimit. The 2 allows for the ellipsis and one of the newline's
             // characters; with a two-character newline the result can run one over.
-            summary = summary[..(SummaryLimit - FilesNote.Length - 2)] + "…" + Environment.NewLine + FilesNote;
+            summary = summary[..(SummaryLimit - filesNote.Length - 2)] + "…" + Environment.NewLine + filesNote;
         }
         // Redacts again because the header, the headings and the note were never redacted, and
         // because clipping or the cut above can leave a fragment of a secret that only a match on

@@ -159,16 +159,16 @@ public static class OldInstallRules
             return null;
         }
 
-        // Despite its name this holds the full path of the uninstaller file, and that file path is
+        // This holds the full path of the uninstaller file, and that file path is
         // what is returned.
-        string folder = Path.GetFullPath(executable);
+        string uninstaller = Path.GetFullPath(executable);
         // With no install location recorded, the directory check is skipped and only the file name
         // shape and existence decide.
         if (!string.IsNullOrWhiteSpace(installLocation))
         {
             // Written with a trailing separator sometimes and not others, as every Inno install path is.
             string declared = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installLocation.Trim()));
-            if (!string.Equals(Path.GetDirectoryName(folder), declared, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetDirectoryName(uninstaller), declared, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
@@ -176,7 +176,7 @@ public static class OldInstallRules
 
         // Existence is checked last through the injected probe, so the parsing above stays free of
         // disk access.
-        return fileExists(folder) ? folder : null;
+        return fileExists(uninstaller) ? uninstaller : null;
     }
 
     /// <summary>

@@ -126,7 +126,7 @@ public static class UpdateText
     {
         ArgumentNullException.ThrowIfNull(updater);
 
-        string key = updater.State switch
+        string status = updater.State switch
         {
             UpdateState.Off => OffStatus,
             UpdateState.NotInstalled => NotInstalledStatus,
@@ -139,6 +139,6 @@ public static class UpdateText
             _ => updater.LastCheck is { } at ? LastChecked(at, now, zone) : NotCheckedStatus,
         };
 
-        return updater.VersionText + " · " + key;
+        return updater.VersionText + " · " + status;
     }
 }
